@@ -33,9 +33,9 @@ namespace Xenomorph
             // Runs once per body. The first 0.2 seconds after spawn are always skipped.
             if (hostApplied || !body || Time.time - spawnTime < 0.2f) return;
             LifeCycle.Host kind = LifeCycle.HostKind(body);
-            // A host read as Xeno is retried each frame for up to 6 seconds. After that the body
+            // A host read as None is retried each frame for up to 6 seconds. After that the body
             // keeps its own look and skills.
-            if (kind == LifeCycle.Host.Xeno)
+            if (kind == LifeCycle.Host.None)
             {
                 if (Time.time - spawnTime > 6f) hostApplied = true;
                 return;

@@ -1,5 +1,6 @@
 using R2API;
 using RoR2;
+using UnityEngine;
 
 namespace Xenomorph
 {
@@ -12,5 +13,21 @@ namespace Xenomorph
         public static DamageAPI.ModdedDamageType Headbite = DamageAPI.ReserveDamageType();
 
         public static DotController.DotIndex AcidBloodDotIndex;
+
+        // Registers the acid burn under its bleed buff, and sets it burning wherever damage that
+        // carries AcidBlood lands.
+        public static void RegisterAcidDot(BuffDef acidBleedBuff)
+        {
+            // A tick every half second for 20% of the attacker's damage, 4 s per hit.
+            AcidBloodDotIndex = DotAPI.RegisterDotDef(0.5f, 0.2f, DamageColorIndex.Poison, acidBleedBuff);
+            GlobalEventManager.onServerDamageDealt += report =>
+            {
+                // The burn's own ticks carry no AcidBlood, so they never start another.
+                if (report.victimBody && report.damageInfo.HasModdedDamageType(AcidBlood))
+                {
+                    DotController.InflictDot(report.victimBody.gameObject, report.attacker, AcidBloodDotIndex, 4f);
+                }
+            };
+        }
     }
 }

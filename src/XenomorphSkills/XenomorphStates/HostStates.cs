@@ -114,7 +114,7 @@ namespace XenomorphSkills.XenomorphStates
             // when it has neither.
             muzzle = FindModelChild("MuzzleMouth") ?? FindModelChild("Head");
 
-            HostAim.Cosmetic(this, GetModelTransform(), 1.8f, faceCamera: false);
+            HostAim.Cosmetic(this, GetModelTransform(), 1.8f);
 
             if (LifeCycle.HostFx.Flamebreath)
             {
@@ -209,7 +209,7 @@ namespace XenomorphSkills.XenomorphStates
             base.OnEnter();
             Util.PlaySound(ChargeSound, gameObject);
 
-            HostAim.Cosmetic(this, GetModelTransform(), ChargeTime, faceCamera: true);
+            HostAim.Cosmetic(this, GetModelTransform(), ChargeTime);
 
             if (ChargeEffect)
             {

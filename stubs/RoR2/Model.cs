@@ -1,0 +1,304 @@
+// Stand-in for the game's character models: CharacterModel (renderer infos, item display rule set,
+// visibility), skins (SkinDef applies its materials, meshes and activations), the child locator,
+// item display rules, the ragdoll, spring bones, temporary overlays and animator parameter names.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Rendering;
+
+namespace RoR2
+{
+    public class CharacterModel : MonoBehaviour
+    {
+        [Serializable]
+        public struct RendererInfo
+        {
+            public Renderer renderer;
+            public Material defaultMaterial;
+            public string defaultMaterialAddress;
+            public ShadowCastingMode defaultShadowCastingMode;
+            public bool ignoreOverlays;
+            public bool hideOnDeath;
+        }
+
+        [Serializable]
+        public struct LightInfo
+        {
+            public Light light;
+            public Color defaultColor;
+        }
+
+        public CharacterBody body;
+        public ItemDisplayRuleSet itemDisplayRuleSet;
+        public RendererInfo[] baseRendererInfos = new RendererInfo[0];
+        public LightInfo[] baseLightInfos = new LightInfo[0];
+        public bool autoPopulateLightInfos = true;
+        public int invisibilityCount;
+        public bool isVisible => invisibilityCount <= 0;
+
+        private void Awake()
+        {
+            foreach (var info in baseRendererInfos)
+            {
+                if (info.renderer && info.defaultMaterial) info.renderer.sharedMaterial = info.defaultMaterial;
+            }
+        }
+    }
+
+    public class SkinDef : ScriptableObject
+    {
+        [Serializable]
+        public struct MeshReplacement
+        {
+            public Renderer renderer;
+            public Mesh mesh;
+        }
+
+        [Serializable]
+        public struct GameObjectActivation
+        {
+            public GameObject gameObject;
+            public bool shouldActivate;
+        }
+
+        [Serializable]
+        public struct ProjectileGhostReplacement
+        {
+            public GameObject projectilePrefab;
+            public GameObject projectileGhostReplacementPrefab;
+        }
+
+        [Serializable]
+        public struct MinionSkinReplacement
+        {
+            public GameObject minionBodyPrefab;
+            public SkinDef minionSkin;
+        }
+
+        public GameObject rootObject;
+        public SkinDef[] baseSkins = new SkinDef[0];
+        public Sprite icon;
+        public string nameToken;
+        public string label;
+        public UnlockableDef unlockableDef;
+        public CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
+        public MeshReplacement[] meshReplacements = new MeshReplacement[0];
+        public GameObjectActivation[] gameObjectActivations = new GameObjectActivation[0];
+        public ProjectileGhostReplacement[] projectileGhostReplacements = new ProjectileGhostReplacement[0];
+        public MinionSkinReplacement[] minionSkinReplacements = new MinionSkinReplacement[0];
+
+        // Applies the skin to a model: its own copy or the rootObject it was made for. Renderers are
+        // matched by their path under the root, so a skin made on a prefab applies to its instances.
+        public void Apply(GameObject modelObject)
+        {
+            foreach (var b in baseSkins ?? new SkinDef[0]) if (b) b.Apply(modelObject);
+            var characterModel = modelObject.GetComponent<CharacterModel>();
+            var infos = (rendererInfos ?? new CharacterModel.RendererInfo[0]).Select(i => { i.renderer = Find(modelObject, i.renderer); return i; }).Where(i => i.renderer).ToArray();
+            if (characterModel && infos.Length > 0) characterModel.baseRendererInfos = infos;
+            foreach (var info in infos) info.renderer.sharedMaterial = info.defaultMaterial;
+            foreach (var replacement in meshReplacements ?? new MeshReplacement[0])
+            {
+                var renderer = Find(modelObject, replacement.renderer);
+                if (renderer is SkinnedMeshRenderer skinned) skinned.sharedMesh = replacement.mesh;
+                else if (renderer && renderer.GetComponent<MeshFilter>()) renderer.GetComponent<MeshFilter>().sharedMesh = replacement.mesh;
+            }
+            foreach (var activation in gameObjectActivations ?? new GameObjectActivation[0])
+            {
+                var go = Find(modelObject, activation.gameObject ? activation.gameObject.transform : null);
+                if (go) go.gameObject.SetActive(activation.shouldActivate);
+            }
+        }
+
+        private T Find<T>(GameObject modelObject, T part) where T : Component
+        {
+            if (!part) return null;
+            if (part.transform.IsChildOf(modelObject.transform)) return part;
+            if (!rootObject || !part.transform.IsChildOf(rootObject.transform)) return null;
+            var path = new List<string>();
+            for (var t = part.transform; t != rootObject.transform; t = t.parent) path.Insert(0, t.name);
+            var found = path.Count == 0 ? modelObject.transform : modelObject.transform.Find(string.Join("/", path));
+            return found ? found.GetComponent<T>() : null;
+        }
+    }
+
+    public class ModelSkinController : MonoBehaviour
+    {
+        public SkinDef[] skins = new SkinDef[0];
+        public int currentSkinIndex { get; private set; } = -1;
+        public CharacterModel characterModel => GetComponent<CharacterModel>();
+
+        public void ApplySkin(int skinIndex)
+        {
+            if (skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
+            skins[skinIndex].Apply(gameObject);
+            currentSkinIndex = skinIndex;
+        }
+    }
+
+    public class ChildLocator : MonoBehaviour
+    {
+        [Serializable]
+        public struct NameTransformPair
+        {
+            public string name;
+            public Transform transform;
+        }
+
+        [SerializeField] private NameTransformPair[] transformPairs = new NameTransformPair[0];
+        public int Count => transformPairs.Length;
+
+        public int FindChildIndex(string childName) => Array.FindIndex(transformPairs, p => p.name == childName);
+        public Transform FindChild(string childName)
+        {
+            int i = FindChildIndex(childName);
+            return i >= 0 ? transformPairs[i].transform : null;
+        }
+        public Transform FindChild(int index) => index >= 0 && index < transformPairs.Length ? transformPairs[index].transform : null;
+        public string FindChildName(int index) => index >= 0 && index < transformPairs.Length ? transformPairs[index].name : null;
+    }
+
+    public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
+
+    [Flags]
+    public enum LimbFlags { None = 0, Head = 1, RightArm = 2, LeftArm = 4, RightCalf = 8, LeftCalf = 16 }
+
+    [Serializable]
+    public struct ItemDisplayRule
+    {
+        public ItemDisplayRuleType ruleType;
+        public GameObject followerPrefab;
+        public string followerPrefabAddress;
+        public string childName;
+        public Vector3 localPos;
+        public Vector3 localAngles;
+        public Vector3 localScale;
+        public LimbFlags limbMask;
+    }
+
+    [Serializable]
+    public struct DisplayRuleGroup
+    {
+        public ItemDisplayRule[] rules;
+        public bool isEmpty => rules == null || rules.Length == 0;
+    }
+
+    public class ItemDisplayRuleSet : ScriptableObject
+    {
+        [Serializable]
+        public struct KeyAssetRuleGroup
+        {
+            public UnityEngine.Object keyAsset;
+            public DisplayRuleGroup displayRuleGroup;
+        }
+
+        public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
+
+        public DisplayRuleGroup FindDisplayRuleGroup(UnityEngine.Object keyAsset) =>
+            keyAssetRuleGroups.FirstOrDefault(g => g.keyAsset == keyAsset).displayRuleGroup;
+    }
+
+    // On death, the listed bones go limp: their rigidbodies wake and take the push.
+    public class RagdollController : MonoBehaviour
+    {
+        public Transform[] bones = new Transform[0];
+        public bool ragdolled { get; private set; }
+
+        public void BeginRagdoll(Vector3 force)
+        {
+            ragdolled = true;
+            var animator = GetComponent<Animator>();
+            if (animator) animator.enabled = false;
+            foreach (var bone in bones)
+            {
+                var body = bone ? bone.GetComponent<Rigidbody>() : null;
+                if (!body) continue;
+                body.isKinematic = false;
+                body.AddForce(force, ForceMode.VelocityChange);
+            }
+        }
+    }
+
+    // Spring bones: each bone in the chain under the root lags behind its rest pose and springs back.
+    public class DynamicBone : MonoBehaviour
+    {
+        public Transform m_Root;
+        public float m_UpdateRate = 60f;
+        public float m_Damping = 0.1f;
+        public float m_Elasticity = 0.1f;
+        public float m_Stiffness = 0.1f;
+        public float m_Inert;
+        public AnimationCurve m_DampingDistrib, m_ElasticityDistrib, m_StiffnessDistrib, m_InertDistrib;
+        public Vector3 m_Gravity;
+        public Vector3 m_Force;
+        public List<Transform> m_Exclusions;
+
+        private class Particle
+        {
+            public Transform transform;
+            public Vector3 position, previous;
+            public Quaternion restRotation;
+            public Vector3 offset;
+        }
+
+        private List<Particle> m_Particles = new List<Particle>();
+        private Vector3 lastRootPosition;
+
+        private void Start() => Setup();
+
+        private void Setup()
+        {
+            m_Particles.Clear();
+            if (!m_Root) return;
+            Add(m_Root);
+            lastRootPosition = transform.position;
+        }
+
+        private void Add(Transform bone)
+        {
+            m_Particles.Add(new Particle { transform = bone, position = bone.position, previous = bone.position, restRotation = bone.localRotation });
+            foreach (Transform child in bone)
+            {
+                if (m_Exclusions == null || !m_Exclusions.Contains(child)) Add(child);
+            }
+        }
+
+        private void LateUpdate()
+        {
+            if (m_Particles.Count == 0) return;
+            var moved = transform.position - lastRootPosition;
+            lastRootPosition = transform.position;
+            foreach (var p in m_Particles)
+            {
+                // The particle keeps part of its own momentum, is pulled toward its rest position, and
+                // lags behind the body's movement by its inertia.
+                var rest = p.transform.position;
+                var velocity = (p.position - p.previous) * (1f - m_Damping);
+                p.previous = p.position;
+                p.position += velocity + moved * m_Inert + (m_Gravity + m_Force) * Time.deltaTime * Time.deltaTime;
+                p.position += (rest - p.position) * Mathf.Clamp01(m_Elasticity + m_Stiffness);
+                p.offset = p.position - rest;
+            }
+        }
+
+        // How far each bone currently hangs from its rest position.
+        public IEnumerable<Vector3> Offsets => m_Particles.Select(p => p.offset);
+    }
+
+    public class TemporaryOverlayInstance
+    {
+        public float duration = 1f;
+        public AnimationCurve alphaCurve;
+        public bool animateShaderAlpha;
+        public bool destroyComponentOnEnd;
+        public Material originalMaterial;
+        public GameObject inspectorCharacterModel;
+        public TemporaryOverlayInstance(GameObject owner) { }
+        public void AddToCharacterModel(CharacterModel characterModel) { }
+    }
+
+    public static class AnimationParameters
+    {
+        public static readonly int aimWeight = "aimWeight".GetHashCode();
+    }
+}
