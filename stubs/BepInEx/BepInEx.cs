@@ -8,6 +8,7 @@ using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace BepInEx
 {
@@ -60,6 +61,26 @@ namespace BepInEx
             Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
+        }
+    }
+}
+
+namespace BepInEx.Bootstrap
+{
+    // Finds the plug-in classes in an assembly and creates each on its own object, so its Awake runs.
+    public static class Chainloader
+    {
+        public static List<BaseUnityPlugin> LoadPlugins(string assemblyPath)
+        {
+            var assembly = System.Reflection.Assembly.LoadFrom(assemblyPath);
+            var plugins = new List<BaseUnityPlugin>();
+            foreach (var type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.IsDefined(typeof(BepInPlugin), false)))
+            {
+                var manager = new GameObject(type.FullName);
+                Object.DontDestroyOnLoad(manager);
+                plugins.Add((BaseUnityPlugin)manager.AddComponent(type));
+            }
+            return plugins;
         }
     }
 }

@@ -11,12 +11,30 @@ namespace EntityStates
 {
     public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
 
+    // A state type as an asset stores it: by its full name, found among the loaded assemblies.
     [Serializable]
     public struct SerializableEntityStateType
     {
-        public Type stateType;
-        public SerializableEntityStateType(Type stateType) { this.stateType = stateType; }
-        public SerializableEntityStateType(string typeName) { stateType = Type.GetType(typeName); }
+        private static readonly System.Collections.Generic.Dictionary<string, Type> found = new System.Collections.Generic.Dictionary<string, Type>();
+        public string typeName;
+        public SerializableEntityStateType(Type stateType) { typeName = stateType?.FullName; }
+        public SerializableEntityStateType(string typeName) { this.typeName = typeName; }
+
+        public Type stateType
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(typeName)) return null;
+                if (found.TryGetValue(typeName, out var known)) return known;
+                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    var type = assembly.GetType(typeName);
+                    if (type != null) return found[typeName] = type;
+                }
+                return null;
+            }
+            set => typeName = value?.FullName;
+        }
     }
 
     public class EntityState

@@ -176,10 +176,30 @@ namespace RoR2
         public CharacterMaster ownerMaster;
     }
 
+    // Feeds the player's input to the body each step: the skill, jump and sprint buttons, the move
+    // stick (axes 0 and 1, in world x and z) and the aim.
     public class PlayerCharacterMasterController : MonoBehaviour
     {
         public NetworkUser networkUser { get; set; }
         public CharacterMaster master => GetComponent<CharacterMaster>();
+        public Vector3 aimDirection = Vector3.forward;
+
+        private void FixedUpdate()
+        {
+            var body = master.GetBody();
+            var bank = body ? body.inputBank : null;
+            var player = networkUser && networkUser.localUser != null ? networkUser.localUser.inputPlayer : null;
+            if (!bank || player == null) return;
+            bank.skill1.PushState(player.GetButton("skill1"));
+            bank.skill2.PushState(player.GetButton("skill2"));
+            bank.skill3.PushState(player.GetButton("skill3"));
+            bank.skill4.PushState(player.GetButton("skill4"));
+            bank.jump.PushState(player.GetButton("jump"));
+            bank.sprint.PushState(player.GetButton("sprint"));
+            bank.rawMoveData = new Vector2(player.GetAxis(0), player.GetAxis(1));
+            bank.moveVector = Vector3.ClampMagnitude(new Vector3(bank.rawMoveData.x, 0f, bank.rawMoveData.y), 1f);
+            bank.aimDirection = aimDirection;
+        }
     }
 
     public class NetworkUser : MonoBehaviour
@@ -227,11 +247,18 @@ namespace RoR2
 
 namespace Rewired
 {
-    // Stand-in for Rewired's input player: axis values the host sets.
+    // Stand-in for Rewired's input player: axis values and buttons the host sets.
     public class Player
     {
         private readonly System.Collections.Generic.Dictionary<int, float> axes = new System.Collections.Generic.Dictionary<int, float>();
+        private readonly System.Collections.Generic.HashSet<string> buttons = new System.Collections.Generic.HashSet<string>();
         public float GetAxis(int actionId) => axes.TryGetValue(actionId, out float v) ? v : 0f;
         public void SetAxis(int actionId, float value) => axes[actionId] = value;
+        public bool GetButton(string action) => buttons.Contains(action);
+        public void SetButton(string action, bool down)
+        {
+            if (down) buttons.Add(action);
+            else buttons.Remove(action);
+        }
     }
 }

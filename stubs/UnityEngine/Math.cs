@@ -247,11 +247,33 @@ namespace UnityEngine
 
     public struct Matrix4x4
     {
-        // Row-major storage: m[row * 4 + column].
-        private float[] m;
-        private float[] M => m ?? (m = new float[16]);
-        public float this[int row, int column] { get => M[row * 4 + column]; set => M[row * 4 + column] = value; }
-        public static Matrix4x4 zero => new Matrix4x4 { m = new float[16] };
+        public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
+
+        public float this[int row, int column]
+        {
+            get
+            {
+                switch (row * 4 + column)
+                {
+                    case 0: return m00; case 1: return m01; case 2: return m02; case 3: return m03;
+                    case 4: return m10; case 5: return m11; case 6: return m12; case 7: return m13;
+                    case 8: return m20; case 9: return m21; case 10: return m22; case 11: return m23;
+                    case 12: return m30; case 13: return m31; case 14: return m32; default: return m33;
+                }
+            }
+            set
+            {
+                switch (row * 4 + column)
+                {
+                    case 0: m00 = value; break; case 1: m01 = value; break; case 2: m02 = value; break; case 3: m03 = value; break;
+                    case 4: m10 = value; break; case 5: m11 = value; break; case 6: m12 = value; break; case 7: m13 = value; break;
+                    case 8: m20 = value; break; case 9: m21 = value; break; case 10: m22 = value; break; case 11: m23 = value; break;
+                    case 12: m30 = value; break; case 13: m31 = value; break; case 14: m32 = value; break; default: m33 = value; break;
+                }
+            }
+        }
+
+        public static Matrix4x4 zero => new Matrix4x4();
         public static Matrix4x4 identity => Translate(Vector3.zero);
 
         public static Matrix4x4 Translate(Vector3 v) => TRS(v, Quaternion.identity, Vector3.one);
@@ -261,7 +283,13 @@ namespace UnityEngine
             var x = r * new Vector3(s.x, 0, 0);
             var y = r * new Vector3(0, s.y, 0);
             var z = r * new Vector3(0, 0, s.z);
-            return new Matrix4x4 { m = new[] { x.x, y.x, z.x, t.x, x.y, y.y, z.y, t.y, x.z, y.z, z.z, t.z, 0f, 0f, 0f, 1f } };
+            return new Matrix4x4
+            {
+                m00 = x.x, m01 = y.x, m02 = z.x, m03 = t.x,
+                m10 = x.y, m11 = y.y, m12 = z.y, m13 = t.y,
+                m20 = x.z, m21 = y.z, m22 = z.z, m23 = t.z,
+                m33 = 1f
+            };
         }
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)

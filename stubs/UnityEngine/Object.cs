@@ -40,7 +40,11 @@ namespace UnityEngine
             PlayerLoop.DestroyLater(o);
         }
         public static void DestroyImmediate(Object o) => DestroyNow(o);
-        public static void DontDestroyOnLoad(Object o) { }
+        public static void DontDestroyOnLoad(Object o)
+        {
+            var go = o as GameObject ?? (o as Component)?.gameObject;
+            if (go) go.transform.root.gameObject.persistent = true;
+        }
 
         internal static void DestroyNow(Object o)
         {
@@ -82,6 +86,8 @@ namespace UnityEngine
         private bool activeSelfValue = true;
         // Prefabs and assets are not in the scene: their scripts don't run until they are instantiated.
         internal bool inScene;
+        // Kept when the scene is reset.
+        internal bool persistent;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
@@ -103,7 +109,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public Scene scene => new Scene { loaded = transform.root.gameObject.inScene && !destroyed };
+        public Scene scene => new Scene { loaded = transform.root.gameObject.inScene && !destroyed && !PlayerLoop.unloading };
         internal bool Live => this && transform.root.gameObject.inScene && activeInHierarchy;
 
         public bool CompareTag(string t) => tag == t;
@@ -346,13 +352,16 @@ namespace UnityEngine
             return copy;
         }
 
+        // The serialized fields: public or [SerializeField] ones, and all of an engine component's
+        // own state (the engine serializes its components natively).
         private static IEnumerable<FieldInfo> Fields(Type type)
         {
-            for (var t = type; t != null && t != typeof(Component) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
+            for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
             {
+                bool engine = t.Namespace != null && t.Namespace.StartsWith("UnityEngine");
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) yield return f;
+                    if (f.IsPublic || f.IsDefined(typeof(SerializeField), true) || engine && !typeof(IDictionary).IsAssignableFrom(f.FieldType)) yield return f;
                 }
             }
         }

@@ -28,6 +28,7 @@ namespace UnityEngine
         }
 
         // The modules are views onto the system's settings, as in Unity.
+        [System.Serializable]
         public class Settings
         {
             public MinMaxCurve startLifetime, startSpeed, startSize, startRotation, rateOverTime, size, gravityModifier;
@@ -74,7 +75,7 @@ namespace UnityEngine
             public MinMaxCurve size { get => s.size; set => s.size = value; }
         }
 
-        private readonly Settings settings = new Settings();
+        private Settings settings = new Settings();
         public bool isPlaying { get; private set; } = true;
         public MainModule main => new MainModule { s = settings };
         public EmissionModule emission => new EmissionModule { s = settings };

@@ -14,6 +14,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> sceneObjects = new List<GameObject>();
         // While set, new GameObjects are assets (prefabs), outside the scene.
         internal static bool buildingAssets;
+        internal static bool unloading;
         private static readonly List<(float at, Action action)> scheduled = new List<(float, Action)>();
         private static readonly List<(MonoBehaviour owner, IEnumerator routine, float wakeAt)> routines = new List<(MonoBehaviour, IEnumerator, float)>();
         private static readonly List<Object> pendingDestroy = new List<Object>();
@@ -64,11 +65,14 @@ namespace UnityEngine
             for (int i = 0; i < steps; i++) Step();
         }
 
-        // Drops every scene object, for a fresh world.
+        // Drops every scene object but the persistent ones, for a fresh world; while it runs the
+        // scene counts as unloading.
         public static void Reset()
         {
-            foreach (var go in sceneObjects.ToList()) if (go && !go.transform.parent) Object.DestroyNow(go);
-            sceneObjects.Clear();
+            unloading = true;
+            foreach (var go in sceneObjects.ToList()) if (go && !go.transform.parent && !go.persistent) Object.DestroyNow(go);
+            sceneObjects.RemoveAll(g => !g);
+            unloading = false;
             scheduled.Clear();
             routines.Clear();
             pendingDestroy.Clear();
