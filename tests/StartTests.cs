@@ -28,7 +28,8 @@ namespace Xenomorph.Tests
         [Fact]
         public void BodySpawnsInvincibleThenTakesItsMainState()
         {
-            var body = TestHost.Start("Xenomorph");
+            TestHost.Boot();
+            var body = GameHost.StartRun("Xenomorph");
             var machine = EntityStateMachine.FindByCustomName(body.gameObject, "Body");
 
             Assert.IsType<SpawnState>(machine.state);

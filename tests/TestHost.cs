@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using RoR2;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,12 +25,30 @@ namespace Xenomorph.Tests
             BootLog = log.ToString();
         }
 
+        // A run as the survivor, past its spawn, aiming ahead.
         public static CharacterBody Start(string survivor, params (string slot, int variant)[] loadout)
         {
             Boot();
             var choices = new System.Collections.Generic.Dictionary<string, int>();
             foreach (var (slot, variant) in loadout) choices[slot] = variant;
-            return GameHost.StartRun(survivor, choices);
+            var body = GameHost.StartRun(survivor, choices);
+            Aim(Vector3.forward);
+            PlayerLoop.Run(2.5f);
+            return body;
         }
+
+        public static void Aim(Vector3 direction) => GameHost.playerController.aimDirection = direction.normalized;
+
+        // Holds a button for the time, then lets go.
+        public static void Press(string button, float hold = 0.05f)
+        {
+            GameHost.playerInput.SetButton(button, true);
+            PlayerLoop.Run(hold);
+            GameHost.playerInput.SetButton(button, false);
+        }
+
+        public static string State(CharacterBody body, string machine) => EntityStateMachine.FindByCustomName(body.gameObject, machine).state.GetType().Name;
+
+        public static float Lost(CharacterBody body) => body.healthComponent.fullHealth - body.healthComponent.health;
     }
 }

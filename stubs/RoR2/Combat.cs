@@ -120,17 +120,14 @@ namespace RoR2
         public float combinedHealth => health;
         public bool alive => health > 0f && !dead;
         private bool dead;
-        private bool started;
 
-        private void Start()
+        private void Awake()
         {
-            if (!started) health = fullHealth;
-            started = true;
+            health = fullHealth;
         }
 
         private void FixedUpdate()
         {
-            if (!started) Start();
             if (alive && body && body.regen > 0f && body.outOfDanger) health = Mathf.Min(fullHealth, health + body.regen * Time.fixedDeltaTime);
         }
 
@@ -147,7 +144,6 @@ namespace RoR2
         public void TakeDamage(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected) return;
-            if (!started) Start();
             var victimBody = body;
             if (godMode || victimBody && (victimBody.HasBuff(RoR2Content.Buffs.HiddenInvincibility) || victimBody.HasBuff(RoR2Content.Buffs.Immune)))
             {

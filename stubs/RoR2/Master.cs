@@ -42,6 +42,7 @@ namespace RoR2
             ApplyLoadout(body);
             bodyInstance = go;
             body.RecalculateStats();
+            if (body.healthComponent) body.healthComponent.health = body.healthComponent.fullHealth;
             onBodyStart?.Invoke(body);
             return body;
         }

@@ -268,6 +268,8 @@ namespace RoR2
             "LynxTribeWarriorBody", "GolemBody"
         };
 
+        public static readonly string[] SmallMonsters = { "VerminBody", "FlyingVerminBody", "WispBody", "JellyfishBody", "GupBody" };
+
         public static readonly string[] Items = { "ArmorPlate", "Bear", "BearVoid", "KnockBackHitEnemies", "Hoof", "Syringe", "Crowbar", "Mushroom", "SprintBonus", "Feather", "BleedOnHit", "Behemoth" };
 
         public static ContentPack Build()
@@ -289,6 +291,11 @@ namespace RoR2
 
             var bodies = new List<GameObject> { commando, merc };
             bodies.AddRange(MonsterBodies.Select(n => Placeholder.Body(n, 1.8f)));
+            // Sturdy enough to take a few hits; the small ones fall to one big bite.
+            foreach (var monster in bodies.Skip(2))
+            {
+                monster.GetComponent<CharacterBody>().baseMaxHealth = SmallMonsters.Contains(monster.name) ? 80f : 300f;
+            }
             var newt = Placeholder.Body("ShopkeeperBody", 2f);
             var boss = Placeholder.Body("TitanBody", 4f);
             boss.GetComponent<CharacterBody>().isChampion = true;
