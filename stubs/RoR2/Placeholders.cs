@@ -270,7 +270,7 @@ namespace RoR2
 
         public static readonly string[] SmallMonsters = { "VerminBody", "FlyingVerminBody", "WispBody", "JellyfishBody", "GupBody" };
 
-        public static readonly string[] Items = { "ArmorPlate", "Bear", "BearVoid", "KnockBackHitEnemies", "Hoof", "Syringe", "Crowbar", "Mushroom", "SprintBonus", "Feather", "BleedOnHit", "Behemoth" };
+        public static readonly string[] Items = { "ArmorPlate", "Bear", "BearVoid", "KnockBackHitEnemies", "IceRing", "FireRing", "Thorns", "Infusion", "Behemoth", "Hoof", "Syringe" };
 
         public static ContentPack Build()
         {
@@ -283,11 +283,11 @@ namespace RoR2
             var commandoParams = Placeholder.Asset<CharacterCameraParams>("ccpStandard");
             commandoParams.data.idealLocalCameraPos = new BlendableVector3(new Vector3(0f, 0f, -10f));
             commando.GetComponent<CameraTargetParams>().cameraParams = commandoParams;
-            SetRules(commando, (Item("ArmorPlate"), "ThighR"), (Item("Bear"), "Chest"), (Item("Hoof"), "CalfL"), (Item("Syringe"), "Chest"),
-                (Item("Crowbar"), "Base"), (Item("Mushroom"), "GunR"), (Item("Feather"), "Head"), (Item("BleedOnHit"), "Stomach"), (Item("Behemoth"), ""));
+            SetRules(commando, (Item("ArmorPlate"), "ThighR"), (Item("Bear"), "Chest"), (Item("IceRing"), "Head"), (Item("Thorns"), "Chest"),
+                (Item("FireRing"), "Base"), (Item("Behemoth"), ""), (Item("Hoof"), "CalfL"));
             var merc = Placeholder.Body("MercBody", 1.8f, (model, body) => HumanModel(model, body));
-            SetRules(merc, (Item("Syringe"), "Chest"), (Item("Mushroom"), "Head"), (Item("Crowbar"), "Pelvis"), (Item("SprintBonus"), "ThighL"),
-                (Item("BleedOnHit"), "Chest"), (Item("KnockBackHitEnemies"), "Head"), (Item("BearVoid"), "Chest"), (Item("Behemoth"), "Head"));
+            SetRules(merc, (Item("Thorns"), "Chest"), (Item("FireRing"), "Head"), (Item("Infusion"), "Pelvis"), (Item("KnockBackHitEnemies"), "Head"),
+                (Item("BearVoid"), "Chest"), (Item("Syringe"), "Chest"));
 
             var bodies = new List<GameObject> { commando, merc };
             bodies.AddRange(MonsterBodies.Select(n => Placeholder.Body(n, 1.8f)));

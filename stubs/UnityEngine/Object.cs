@@ -361,6 +361,7 @@ namespace UnityEngine
                 bool engine = t.Namespace != null && t.Namespace.StartsWith("UnityEngine");
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
+                    if (f.IsNotSerialized) continue;
                     if (f.IsPublic || f.IsDefined(typeof(SerializeField), true) || engine && !typeof(IDictionary).IsAssignableFrom(f.FieldType)) yield return f;
                 }
             }

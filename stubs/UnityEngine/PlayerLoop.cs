@@ -53,6 +53,7 @@ namespace UnityEngine
             foreach (var mb in LiveBehaviours()) { StartIfNeeded(mb); if (Runs(mb)) Call(mb, "Update"); }
             RunScheduled();
             RunRoutines();
+            foreach (var animator in sceneObjects.Where(g => g.Live).SelectMany(g => g.components.OfType<Animator>()).ToList()) animator.Evaluate();
             foreach (var mb in LiveBehaviours()) if (Runs(mb)) Call(mb, "LateUpdate");
             GUI.BeginFrame();
             foreach (var mb in LiveBehaviours()) if (Runs(mb)) Call(mb, "OnGUI");

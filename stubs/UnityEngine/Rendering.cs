@@ -233,9 +233,29 @@ namespace UnityEngine
         }
     }
 
-    // Records the parameters and the last state played on each layer; no clips run.
+    // Records the parameters and the last state played on each layer; no clips run, but each frame
+    // it puts the skeleton back in its rest pose, as playing a clip rewrites the pose.
     public class Animator : Behaviour
     {
+        [NonSerialized] private List<(Transform bone, Vector3 position, Quaternion rotation)> restPose;
+
+        internal void Evaluate()
+        {
+            if (!enabled) return;
+            if (restPose == null)
+            {
+                restPose = GetComponentsInChildren<SkinnedMeshRenderer>(true).SelectMany(r => r.bones).Where(b => b).Distinct()
+                    .Select(b => (b, b.localPosition, b.localRotation)).ToList();
+                return;
+            }
+            foreach (var (bone, position, rotation) in restPose)
+            {
+                if (!bone) continue;
+                bone.localPosition = position;
+                bone.localRotation = rotation;
+            }
+        }
+
         private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
         private readonly Dictionary<int, string> playing = new Dictionary<int, string>();
         public string[] layerNames = { "Base Layer", "Body", "Gesture, Override", "Gesture, Additive", "Pounce, Override", "Tail, Override", "Claws, Override", "Flinch" };
