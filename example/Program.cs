@@ -17,6 +17,8 @@ namespace Example
     {
         public static void Main()
         {
+            EffectManager.onEffect += (name, at) => Console.WriteLine($"effect {name.Replace("(Clone)", "")} at {at}");
+            Chat.onMessage += message => Console.WriteLine("chat: " + message);
             GameHost.Boot(Path.Combine(AppContext.BaseDirectory, "Xenomorph.dll"));
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -95,6 +97,11 @@ namespace Example
                 Console.WriteLine($"body {other.name.Replace("(Clone)", "")} team {TeamComponent.GetObjectTeam(other.gameObject)}"
                     + $" health {other.healthComponent.health:0.#}/{other.healthComponent.fullHealth:0.#}{(other.healthComponent.alive ? "" : " dead")} at {other.footPosition}");
                 Console.WriteLine("  states: " + Machines(other) + "; buffs: " + Buffs(other));
+            }
+            foreach (var ragdoll in UnityEngine.Object.FindObjectsOfType<RagdollController>().Where(r => r.ragdolled))
+            {
+                var bone = ragdoll.bones.FirstOrDefault(b => b) ?? ragdoll.transform;
+                Console.WriteLine($"ragdoll {ragdoll.name.Replace("(Clone)", "")} at {bone.position}");
             }
             foreach (var projectile in ProjectileController.Live)
             {

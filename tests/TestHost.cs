@@ -47,6 +47,31 @@ namespace Xenomorph.Tests
             GameHost.playerInput.SetButton(button, false);
         }
 
+        // Ctrl+Shift+R once, with the debug hotkey on.
+        public static CharacterBody DebugEvolve()
+        {
+            XenomorphMain.DebugEvolveHotkey.Value = true;
+            Input.SetKey(KeyCode.LeftControl, true);
+            Input.SetKey(KeyCode.LeftShift, true);
+            Input.SetKey(KeyCode.R, true);
+            PlayerLoop.Step();
+            Input.SetKey(KeyCode.R, false);
+            Input.SetKey(KeyCode.LeftShift, false);
+            Input.SetKey(KeyCode.LeftControl, false);
+            PlayerLoop.Step();
+            XenomorphMain.DebugEvolveHotkey.Value = false;
+            return GameHost.playerBody;
+        }
+
+        // A Life Cycle run evolved to the form, past its spawn.
+        public static CharacterBody Form(LifeCycle.Form form)
+        {
+            var body = Start("XenoLifeCycle");
+            for (int i = 0; i < (int)form; i++) body = DebugEvolve();
+            PlayerLoop.Run(2.5f);
+            return body;
+        }
+
         public static string State(CharacterBody body, string machine) => EntityStateMachine.FindByCustomName(body.gameObject, machine).state.GetType().Name;
 
         public static float Lost(CharacterBody body) => body.healthComponent.fullHealth - body.healthComponent.health;

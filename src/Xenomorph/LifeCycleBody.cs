@@ -75,7 +75,7 @@ namespace Xenomorph
             {
                 pendingBurst = true;
             }
-            if (form != LifeCycle.Form.Facehugger) return;
+            if (form != LifeCycle.Form.Chestburster) return;
             // On the first stage the burst is marked as played so TryPlay never runs the intro
             // afterwards, and the server defers the facehugger start to FixedUpdate.
             if (LifeCycle.WantsFacehuggerStart(body) && Run.instance && Run.instance.stageClearCount == 0)

@@ -184,7 +184,9 @@ namespace XenomorphAssets
             foreach (var name in new[] { "ROOTSHJnt", "Spine_01SHJnt", "Head_SHJnt", "l_Arm_ShoulderSHJnt", "r_Arm_ShoulderSHJnt", "l_Leg_KneeSHJnt", "r_Leg_KneeSHJnt", "Tail01_SHJnt" })
             {
                 var bone = bones[name];
-                bone.gameObject.AddComponent<Rigidbody>().isKinematic = true;
+                var rigidbody = bone.gameObject.AddComponent<Rigidbody>();
+                rigidbody.isKinematic = true;
+                rigidbody.mass = 10f;
                 if (name != "Tail01_SHJnt") bone.gameObject.AddComponent<SphereCollider>().radius = 0.15f;
                 if (name != "ROOTSHJnt")
                 {

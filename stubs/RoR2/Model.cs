@@ -214,7 +214,8 @@ namespace RoR2
                 var body = bone ? bone.GetComponent<Rigidbody>() : null;
                 if (!body) continue;
                 body.isKinematic = false;
-                body.AddForce(force, ForceMode.VelocityChange);
+                // The push is shared between the bones.
+                body.AddForce(force / bones.Length, ForceMode.Impulse);
             }
         }
     }

@@ -294,7 +294,7 @@ namespace RoR2
             // Sturdy enough to take a few hits; the small ones fall to one big bite.
             foreach (var monster in bodies.Skip(2))
             {
-                monster.GetComponent<CharacterBody>().baseMaxHealth = SmallMonsters.Contains(monster.name) ? 80f : 300f;
+                monster.GetComponent<CharacterBody>().baseMaxHealth = SmallMonsters.Contains(monster.name) ? 50f : 300f;
             }
             var newt = Placeholder.Body("ShopkeeperBody", 2f);
             var boss = Placeholder.Body("TitanBody", 4f);
@@ -368,7 +368,9 @@ namespace RoR2
             var bones = new[] { pelvis, chest, head };
             foreach (var bone in bones)
             {
-                bone.gameObject.AddComponent<Rigidbody>().isKinematic = true;
+                var rigidbody = bone.gameObject.AddComponent<Rigidbody>();
+                rigidbody.isKinematic = true;
+                rigidbody.mass = 10f;
                 bone.gameObject.AddComponent<SphereCollider>().radius = 0.2f;
                 if (bone != pelvis) bone.gameObject.AddComponent<CharacterJoint>().connectedBody = bone.parent.GetComponent<Rigidbody>();
             }

@@ -49,6 +49,7 @@ namespace UnityEngine
             foreach (var mb in live) StartIfNeeded(mb);
             live = LiveBehaviours();
             foreach (var mb in live) if (Runs(mb)) Call(mb, "FixedUpdate");
+            Physics.Simulate(Time.fixedDeltaTime);
             onFixedStep?.Invoke();
             foreach (var mb in LiveBehaviours()) { StartIfNeeded(mb); if (Runs(mb)) Call(mb, "Update"); }
             RunScheduled();
