@@ -95,7 +95,8 @@ namespace Example
             foreach (var other in UnityEngine.Object.FindObjectsOfType<CharacterBody>().Where(b => b != body))
             {
                 Console.WriteLine($"body {other.name.Replace("(Clone)", "")} team {TeamComponent.GetObjectTeam(other.gameObject)}"
-                    + $" health {other.healthComponent.health:0.#}/{other.healthComponent.fullHealth:0.#}{(other.healthComponent.alive ? "" : " dead")} at {other.footPosition}");
+                    + $" health {other.healthComponent.health:0.#}/{other.healthComponent.fullHealth:0.#}{(other.healthComponent.alive ? "" : " dead")}"
+                    + $"{(other.healthComponent.godMode ? " invincible" : "")} at {other.footPosition}");
                 Console.WriteLine("  states: " + Machines(other) + "; buffs: " + Buffs(other));
             }
             foreach (var ragdoll in UnityEngine.Object.FindObjectsOfType<RagdollController>().Where(r => r.ragdolled))

@@ -72,6 +72,19 @@ namespace Xenomorph.Tests
             return body;
         }
 
+        // A Chestburster hosted by the body: the Facehugger latches on, and the stage ending
+        // finishes the burst.
+        public static CharacterBody Hosted(string hostBody)
+        {
+            Start("XenoLifeCycle", ("LifeCycleStart", 1));
+            GameHost.SpawnMonster(hostBody, new Vector3(0f, 0f, 4f));
+            Press("skill4", 0.1f);
+            PlayerLoop.Run(1f);
+            GameHost.NextStage();
+            PlayerLoop.Run(2.5f);
+            return GameHost.playerBody;
+        }
+
         public static string State(CharacterBody body, string machine) => EntityStateMachine.FindByCustomName(body.gameObject, machine).state.GetType().Name;
 
         public static float Lost(CharacterBody body) => body.healthComponent.fullHealth - body.healthComponent.health;

@@ -91,11 +91,12 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            if (current.Count > 0 || last.Count > 0) last = current;
             current = new List<string>();
             color = Color.white;
             matrix = Matrix4x4.identity;
         }
+
+        internal static void EndFrame() => last = current;
 
         private static float Rotation => Mathf.Atan2(matrix[1, 0], matrix[0, 0]) * Mathf.Rad2Deg;
 
@@ -105,7 +106,8 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image)
         {
             float angle = Mathf.Repeat(Mathf.Round(Rotation), 360f);
-            current.Add($"texture {(image ? image.name : "none")} at {position} rotated {angle:0} color {color}");
+            string name = !image ? "none" : image.name != "" ? image.name : image.width + "x" + image.height;
+            current.Add($"texture {name} at {position} rotated {angle:0} color {color}");
         }
     }
 

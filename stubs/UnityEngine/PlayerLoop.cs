@@ -58,6 +58,7 @@ namespace UnityEngine
             foreach (var mb in LiveBehaviours()) if (Runs(mb)) Call(mb, "LateUpdate");
             GUI.BeginFrame();
             foreach (var mb in LiveBehaviours()) if (Runs(mb)) Call(mb, "OnGUI");
+            GUI.EndFrame();
             FlushDestroy();
         }
 
