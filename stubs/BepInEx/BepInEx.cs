@@ -45,7 +45,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath => Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -98,8 +97,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 

@@ -23,7 +23,6 @@ namespace KinematicCharacterController
         public float Radius => CapsuleRadius;
         public float Height => CapsuleHeight;
         public float YOffset => CapsuleYOffset;
-        public CapsuleCollider Capsule => GetComponent<CapsuleCollider>();
 
         public void SetCapsuleDimensions(float radius, float height, float yOffset)
         {

@@ -113,7 +113,6 @@ namespace RoR2
         }
 
         private readonly List<object> overrides = new List<object>();
-        public int overrideCount => overrides.Count;
 
         public CameraParamsOverrideHandle AddParamsOverride(CameraParamsOverrideRequest request, float transitionDuration = 0.2f)
         {

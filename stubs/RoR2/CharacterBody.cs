@@ -18,16 +18,11 @@ namespace RoR2
         public string baseNameToken;
         public string subtitleNameToken;
         public BodyFlags bodyFlags;
-        public Color bodyColor = Color.white;
-        public Texture portraitIcon;
-        public GameObject preferredPodPrefab;
         public bool isChampion;
-        public bool hideCrosshair;
         public Transform aimOriginTransform;
         public Transform coreTransform;
         public float baseMaxHealth = 100f, levelMaxHealth = 30f;
         public float baseRegen = 1f, levelRegen = 0.2f;
-        public float baseMaxShield, levelMaxShield;
         public float baseMoveSpeed = 7f, levelMoveSpeed;
         public float baseAcceleration = 80f;
         public float baseJumpPower = 15f, levelJumpPower;
@@ -51,7 +46,6 @@ namespace RoR2
         public float armor { get; private set; }
         public int maxJumpCount { get; private set; }
         public bool isSprinting { get; set; }
-        public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool isBoss => master && master.isBoss;
         public bool hasEffectiveAuthority => true;
         public float outOfCombatStopwatch { get; private set; } = 10f;
@@ -60,7 +54,6 @@ namespace RoR2
         public bool outOfDanger => outOfDangerStopwatch >= 7f;
 
         public CharacterMaster master { get; set; }
-        public GameObject masterObject => master ? master.gameObject : null;
         public Inventory inventory => master ? master.inventory : null;
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
@@ -180,18 +173,8 @@ namespace RoR2
 
         public void AddTimedBuff(BuffIndex index, float duration) => AddTimedBuff(BuffCatalog.GetBuffDef(index), duration);
 
-        public void ClearTimedBuffs(BuffDef buff)
-        {
-            foreach (var t in timedBuffs.Where(t => t.buff == buff).ToList())
-            {
-                timedBuffs.Remove(t);
-                RemoveBuff(buff);
-            }
-        }
-
         public IEnumerable<(BuffDef buff, int count)> activeBuffs => buffs.Select(b => (b.Key, b.Value));
 
-        public void MarkAllStatsDirty() => statsDirty = true;
 
         public void RecalculateStats()
         {
@@ -249,9 +232,6 @@ namespace RoR2
             if (isSprinting != wasSprinting) { wasSprinting = isSprinting; statsDirty = true; }
             if (statsDirty) RecalculateStats();
         }
-
-        public string GetDisplayName() => Language.GetString(baseNameToken);
-        public string GetUserName() => GetDisplayName();
     }
 
     public class BuffDef : ScriptableObject
@@ -259,22 +239,17 @@ namespace RoR2
         public Color buffColor = Color.white;
         public bool canStack;
         public bool isDebuff;
-        public bool isCooldown;
         public bool isHidden;
         public Sprite iconSprite;
-        public NetworkSoundEventDef startSfx;
-        public EliteDef eliteDef;
         public BuffIndex buffIndex { get; set; } = BuffIndex.None;
     }
 
     public enum BuffIndex { None = -1 }
 
-    public class EliteDef : ScriptableObject { }
 
     public static class BuffCatalog
     {
         private static BuffDef[] buffDefs = new BuffDef[0];
-        public static int buffCount => buffDefs.Length;
         public static void SetBuffDefs(BuffDef[] defs)
         {
             buffDefs = defs;

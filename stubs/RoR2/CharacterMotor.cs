@@ -130,7 +130,6 @@ namespace RoR2
             public bool down;
             public bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState)
             {
                 wasDown = down;
@@ -138,7 +137,7 @@ namespace RoR2
             }
         }
 
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
         public Vector3 moveVector;
         public Vector2 rawMoveData;
         private Vector3 aimDirectionValue = Vector3.forward;
@@ -186,10 +185,8 @@ namespace RoR2
         [SerializeField] private Transform _modelTransform;
         public Transform modelBaseTransform;
         public bool autoUpdateModelTransform = true;
-        public bool dontDetatchFromParent;
         public bool noCorpse;
         public bool preserveModel;
-        public bool dontReleaseModelOnDeath;
         public Transform modelTransform
         {
             get => _modelTransform;

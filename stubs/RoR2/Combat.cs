@@ -114,10 +114,8 @@ namespace RoR2
     {
         public float health;
         public bool godMode;
-        public float globalDeathEventChanceCoefficient = 1f;
         public CharacterBody body => GetComponent<CharacterBody>();
         public float fullHealth => body ? body.maxHealth : 100f;
-        public float combinedHealth => health;
         public bool alive => health > 0f && !dead;
         private bool dead;
 
@@ -255,7 +253,6 @@ namespace RoR2
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
         public bool isBullseye;
-        public bool isSniperTarget;
         public DamageModifier damageModifier;
         public short indexInGroup;
         public Collider collider => GetComponent<Collider>();
@@ -264,6 +261,9 @@ namespace RoR2
 
         // Every live hurt box in the scene.
         public static IEnumerable<HurtBox> All => UnityEngine.Object.FindObjectsOfType<HurtBox>().Where(h => h.Active);
+
+        // Whether the hurt box reaches within the radius of the point.
+        internal bool Within(Vector3 point, float radius) => collider ? collider.Overlaps(point, radius) : (transform.position - point).magnitude <= radius;
     }
 
     public class HurtBoxGroup : MonoBehaviour
@@ -298,7 +298,6 @@ namespace RoR2
         public bool isCrit;
         public DamageColorIndex damageColorIndex;
         public NetworkSoundEventIndex impactSound = NetworkSoundEventIndex.Invalid;
-        public float retriggerTimeout = float.PositiveInfinity;
         private readonly List<HealthComponent> ignored = new List<HealthComponent>();
 
         public bool Fire(List<HurtBox> hitResults = null)
@@ -338,7 +337,6 @@ namespace RoR2
             return any;
         }
 
-        public void ResetIgnoredHealthComponents() => ignored.Clear();
     }
 
     public class BlastAttack

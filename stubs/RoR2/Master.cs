@@ -21,8 +21,6 @@ namespace RoR2
         public Inventory inventory => GetComponent<Inventory>();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public CharacterBody GetBody() => bodyInstance ? bodyInstance.GetComponent<CharacterBody>() : null;
-        public GameObject GetBodyObject() => bodyInstance;
-        public bool hasBody => bodyInstance;
         public event Action<CharacterBody> onBodyStart;
         public event Action<CharacterBody> onBodyDeath;
 
@@ -131,8 +129,6 @@ namespace RoR2
     {
         public ItemIndex itemIndex { get; set; } = ItemIndex.None;
     }
-
-    public class EquipmentDef : ScriptableObject { }
 
     public static class ItemCatalog
     {

@@ -19,15 +19,10 @@ namespace RoR2
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
         public Color32 color = new Color32(255, 255, 255, 255);
-        public uint genericUInt;
-        public void SetHurtBoxReference(GameObject go) { }
-        public void SetNetworkedObjectReference(GameObject go) { }
     }
 
     public class EffectComponent : MonoBehaviour
     {
-        public string soundName;
-        public bool applyScale;
     }
 
     public static class EffectManager
@@ -137,14 +132,12 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => 1 << intVal;
-        public LayerMask collisionMask => ~0;
         public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
         public static readonly LayerIndex ragdoll = new LayerIndex { intVal = 12 };
         public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 22 };
         public static readonly LayerIndex enemyBody = new LayerIndex { intVal = 13 };
         public static readonly LayerIndex playerBody = new LayerIndex { intVal = 14 };
         public static readonly LayerIndex projectile = new LayerIndex { intVal = 15 };
-        public static readonly LayerIndex noCollision = new LayerIndex { intVal = 16 };
     }
 
     public static class RoR2Content
@@ -178,8 +171,6 @@ namespace RoR2
     public static class BodyCatalog
     {
         private static GameObject[] prefabs = new GameObject[0];
-        public static int bodyCount => prefabs.Length;
-        public static IEnumerable<GameObject> allBodyPrefabs => prefabs;
 
         public static void SetBodyPrefabs(GameObject[] all)
         {
@@ -191,7 +182,6 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(string name) => (BodyIndex)Array.FindIndex(prefabs, p => p.name == name);
         public static BodyIndex FindBodyIndex(GameObject prefab) => (BodyIndex)Array.IndexOf(prefabs, prefab);
         public static GameObject FindBodyPrefab(string name) => prefabs.FirstOrDefault(p => p.name == name);
-        public static GameObject GetBodyPrefab(BodyIndex index) => index >= 0 && (int)index < prefabs.Length ? prefabs[(int)index] : null;
     }
 
     public class SurvivorDef : ScriptableObject
@@ -239,8 +229,6 @@ namespace RoR2
     {
         private static readonly Dictionary<string, string> strings = new Dictionary<string, string>();
         public static void SetString(string token, string text) => strings[token] = text;
-        public static string GetString(string token) => token != null && strings.TryGetValue(token, out var s) ? s : token;
-        public static bool HasToken(string token) => token != null && strings.ContainsKey(token);
     }
 
     // Damage over time: a registered kind deals a share of the attacker's damage every interval while
@@ -294,7 +282,6 @@ namespace RoR2
             if (def.associatedBuff) victimBody.AddBuff(def.associatedBuff);
         }
 
-        public bool HasDotActive(DotIndex index) => stacks.Any(s => s.index == index);
 
         private void FixedUpdate()
         {
@@ -370,7 +357,7 @@ namespace RoR2
 
         public SphereSearch RefreshCandidates()
         {
-            candidates = HurtBox.All.Where(h => h.collider ? h.collider.Overlaps(origin, radius) : (h.transform.position - origin).magnitude <= radius).ToList();
+            candidates = HurtBox.All.Where(h => h.Within(origin, radius)).ToList();
             return this;
         }
 

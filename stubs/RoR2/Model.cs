@@ -18,21 +18,11 @@ namespace RoR2
             public Material defaultMaterial;
             public string defaultMaterialAddress;
             public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays;
-            public bool hideOnDeath;
-        }
-
-        [Serializable]
-        public struct LightInfo
-        {
-            public Light light;
-            public Color defaultColor;
         }
 
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
-        public LightInfo[] baseLightInfos = new LightInfo[0];
         public bool autoPopulateLightInfos = true;
         public int invisibilityCount;
         public bool isVisible => invisibilityCount <= 0;
@@ -65,15 +55,11 @@ namespace RoR2
         [Serializable]
         public struct ProjectileGhostReplacement
         {
-            public GameObject projectilePrefab;
-            public GameObject projectileGhostReplacementPrefab;
         }
 
         [Serializable]
         public struct MinionSkinReplacement
         {
-            public GameObject minionBodyPrefab;
-            public SkinDef minionSkin;
         }
 
         public GameObject rootObject;
@@ -125,15 +111,7 @@ namespace RoR2
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = new SkinDef[0];
-        public int currentSkinIndex { get; private set; } = -1;
         public CharacterModel characterModel => GetComponent<CharacterModel>();
-
-        public void ApplySkin(int skinIndex)
-        {
-            if (skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
-            skins[skinIndex].Apply(gameObject);
-            currentSkinIndex = skinIndex;
-        }
     }
 
     public class ChildLocator : MonoBehaviour
@@ -154,8 +132,6 @@ namespace RoR2
             int i = FindChildIndex(childName);
             return i >= 0 ? transformPairs[i].transform : null;
         }
-        public Transform FindChild(int index) => index >= 0 && index < transformPairs.Length ? transformPairs[index].transform : null;
-        public string FindChildName(int index) => index >= 0 && index < transformPairs.Length ? transformPairs[index].name : null;
     }
 
     public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
@@ -193,9 +169,6 @@ namespace RoR2
         }
 
         public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
-
-        public DisplayRuleGroup FindDisplayRuleGroup(UnityEngine.Object keyAsset) =>
-            keyAssetRuleGroups.FirstOrDefault(g => g.keyAsset == keyAsset).displayRuleGroup;
     }
 
     // On death, the listed bones go limp: their rigidbodies wake and take the push.
@@ -229,7 +202,7 @@ namespace RoR2
         public float m_Elasticity = 0.1f;
         public float m_Stiffness = 0.1f;
         public float m_Inert;
-        public AnimationCurve m_DampingDistrib, m_ElasticityDistrib, m_StiffnessDistrib, m_InertDistrib;
+        public AnimationCurve m_ElasticityDistrib, m_StiffnessDistrib;
         public Vector3 m_Gravity;
         public Vector3 m_Force;
         public List<Transform> m_Exclusions;
@@ -283,20 +256,10 @@ namespace RoR2
         }
 
         // How far each bone currently hangs from its rest position.
-        public IEnumerable<Vector3> Offsets => m_Particles.Select(p => p.offset);
     }
 
-    public class TemporaryOverlayInstance
-    {
-        public float duration = 1f;
-        public AnimationCurve alphaCurve;
-        public bool animateShaderAlpha;
-        public bool destroyComponentOnEnd;
-        public Material originalMaterial;
-        public GameObject inspectorCharacterModel;
-        public TemporaryOverlayInstance(GameObject owner) { }
-        public void AddToCharacterModel(CharacterModel characterModel) { }
-    }
+    // Named by a using static in the mod; nothing of it is called.
+    public class TemporaryOverlayInstance { }
 
     public static class AnimationParameters
     {

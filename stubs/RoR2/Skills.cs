@@ -30,9 +30,6 @@ namespace RoR2.Skills
         public bool isCombatSkill = true;
         public bool mustKeyPress;
         public bool resetCooldownTimerOnUse;
-        public bool dontAllowPastMaxStocks;
-        public bool forceSprintDuringState;
-        public bool autoHandleLuminousShot;
 
         public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
 
@@ -110,7 +107,6 @@ namespace RoR2.Skills
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
         public SkillDef defaultSkillDef => variants.Length > 0 ? variants[Math.Min((int)defaultVariantIndex, variants.Length - 1)].skillDef : null;
-        public int catalogIndex { get; set; } = -1;
     }
 }
 
@@ -221,9 +217,7 @@ namespace RoR2
     public class SkillLocator : MonoBehaviour
     {
         public GenericSkill primary, secondary, utility, special;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
 
-        public GenericSkill FindSkill(string skillName) => allSkills.FirstOrDefault(s => s.skillName == skillName);
 
         public SkillSlot FindSkillSlot(GenericSkill skill)
         {
@@ -235,21 +229,5 @@ namespace RoR2
             return SkillSlot.None;
         }
 
-        public GenericSkill GetSkill(SkillSlot slot)
-        {
-            switch (slot)
-            {
-                case SkillSlot.Primary: return primary;
-                case SkillSlot.Secondary: return secondary;
-                case SkillSlot.Utility: return utility;
-                case SkillSlot.Special: return special;
-                default: return null;
-            }
-        }
-
-        public void ResetSkills()
-        {
-            foreach (var s in allSkills) s.Reset();
-        }
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     {
         internal T result;
         public T Result => result;
-        public bool IsDone => true;
         public T WaitForCompletion() => result;
     }
 }

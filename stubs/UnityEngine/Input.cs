@@ -132,14 +132,11 @@ namespace UnityEngine
         public static void LogWarning(object message) => Write("Warning: " + message);
         public static void LogError(object message) => Write("Error: " + message);
         public static void LogException(Exception e) => Write("Exception: " + e);
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
     }
 
     public static class Application
     {
         public static bool isPlaying => true;
-        public static string dataPath => Directory.GetCurrentDirectory();
     }
 
     // The engine's asset bundle: the assets a loader registered under the bundle's file.
@@ -161,8 +158,6 @@ namespace UnityEngine
             ?? (assets.FirstOrDefault(a => a.name == name) is GameObject go ? go.GetComponent<T>() : null);
         public Object LoadAsset(string name) => assets.FirstOrDefault(a => a.name == name);
         public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().ToArray();
-        public string[] GetAllAssetNames() => assets.Select(a => a.name).ToArray();
-        public void Unload(bool unloadAllLoadedObjects) { }
     }
 
     public static class Resources

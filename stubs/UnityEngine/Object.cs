@@ -16,9 +16,7 @@ namespace UnityEngine
         internal bool destroyed;
         private string nameValue = "";
         public virtual string name { get => nameValue; set => nameValue = value; }
-        public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => id;
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b)
@@ -64,19 +62,14 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, null, null, worldPositionStays);
         public static Object Instantiate(Object original) => Cloner.Clone(original, null, null, null, false);
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
             PlayerLoop.sceneObjects.Where(g => g.Live).SelectMany(g => g.GetComponents<Component>()).OfType<T>().ToArray();
     }
-
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideAndDontSave = 61, DontSave = 52 }
 
     public struct Scene
     {
         internal bool loaded;
         public bool isLoaded => loaded;
-        public bool IsValid() => loaded;
         public string name => loaded ? "stage" : "";
     }
 
@@ -106,13 +99,10 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Scene scene => new Scene { loaded = transform.root.gameObject.inScene && !destroyed && !PlayerLoop.unloading };
         internal bool Live => this && transform.root.gameObject.inScene && activeInHierarchy;
-
-        public bool CompareTag(string t) => tag == t;
 
         internal void SetActiveQuiet(bool value) => activeSelfValue = value;
 
@@ -169,7 +159,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -195,8 +184,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public static GameObject Find(string name) => PlayerLoop.sceneObjects.FirstOrDefault(g => g && g.name == name && g.activeInHierarchy);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -206,20 +193,8 @@ namespace UnityEngine
         public RequireComponent(Type type) { this.type = type; }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
-    public class DisallowMultipleComponent : Attribute { }
-
     [AttributeUsage(AttributeTargets.Field)]
     public class SerializeField : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class HideInInspector : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class TooltipAttribute : Attribute
-    {
-        public TooltipAttribute(string tooltip) { }
-    }
 
     public class Component : Object
     {
@@ -227,17 +202,14 @@ namespace UnityEngine
         public GameObject gameObject => ownerObject;
         public Transform transform => ownerObject.transform;
         public override string name { get => ownerObject ? ownerObject.name : base.name; set { if (ownerObject) ownerObject.name = value; else base.name = value; } }
-        public string tag => ownerObject.tag;
         public T GetComponent<T>() => ownerObject.GetComponent<T>();
         public Component GetComponent(Type type) => ownerObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => ownerObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => ownerObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => ownerObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => ownerObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => ownerObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => ownerObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => ownerObject.GetComponentInParent<T>();
-        public bool CompareTag(string t) => ownerObject.CompareTag(t);
     }
 
     public class Behaviour : Component
@@ -254,37 +226,13 @@ namespace UnityEngine
             }
         }
         internal void SetEnabledQuiet(bool value) => enabledValue = value;
-        public bool isActiveAndEnabled => enabled && gameObject && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken;
         internal bool started;
-
-        public void Invoke(string methodName, float time) => PlayerLoop.Schedule(time, () =>
-        {
-            if (this) PlayerLoop.Call(this, methodName);
-        });
-
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            PlayerLoop.StartCoroutine(this, routine);
-            return new Coroutine();
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
-
-    public sealed class Coroutine { }
-
-    public class WaitForSeconds
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
-    public class WaitForFixedUpdate { }
 
     public class ScriptableObject : Object
     {
@@ -329,7 +277,7 @@ namespace UnityEngine
 
         private static GameObject CopyHierarchy(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name, true) { layer = source.layer, tag = source.tag };
+            var copy = new GameObject(source.name, true) { layer = source.layer };
             copy.SetActiveQuiet(source.activeSelf);
             map[source] = copy;
             map[source.transform] = copy.transform;

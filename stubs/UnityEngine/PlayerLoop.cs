@@ -1,8 +1,7 @@
 // Stand-in for the engine's player loop and Time: runs the scene's scripts frame by frame (Awake,
-// OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy), Invoke and
-// coroutines, and deferred Destroy. The example and the tests drive it through Step and Run.
+// OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy), delayed and
+// deferred Destroy. The example and the tests drive it through Step and Run.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -16,7 +15,6 @@ namespace UnityEngine
         internal static bool buildingAssets;
         internal static bool unloading;
         private static readonly List<(float at, Action action)> scheduled = new List<(float, Action)>();
-        private static readonly List<(MonoBehaviour owner, IEnumerator routine, float wakeAt)> routines = new List<(MonoBehaviour, IEnumerator, float)>();
         private static readonly List<Object> pendingDestroy = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
@@ -30,12 +28,6 @@ namespace UnityEngine
             buildingAssets = true;
             try { return build(); }
             finally { buildingAssets = was; }
-        }
-
-        public static void MakeAsset(GameObject go)
-        {
-            go.inScene = false;
-            sceneObjects.Remove(go);
         }
 
         public static void Step()
@@ -53,7 +45,6 @@ namespace UnityEngine
             onFixedStep?.Invoke();
             foreach (var mb in LiveBehaviours()) { StartIfNeeded(mb); if (Runs(mb)) Call(mb, "Update"); }
             RunScheduled();
-            RunRoutines();
             foreach (var animator in sceneObjects.Where(g => g.Live).SelectMany(g => g.components.OfType<Animator>()).ToList()) animator.Evaluate();
             foreach (var mb in LiveBehaviours()) if (Runs(mb)) Call(mb, "LateUpdate");
             GUI.BeginFrame();
@@ -77,7 +68,6 @@ namespace UnityEngine
             sceneObjects.RemoveAll(g => !g);
             unloading = false;
             scheduled.Clear();
-            routines.Clear();
             pendingDestroy.Clear();
         }
 
@@ -139,32 +129,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void StartCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            routines.Add((owner, routine, 0f));
-            Advance(routines.Count - 1);
-        }
-
-        private static void RunRoutines()
-        {
-            for (int i = routines.Count - 1; i >= 0; i--)
-            {
-                if (i < routines.Count && routines[i].wakeAt <= Time.time + 1e-5f) Advance(i);
-            }
-        }
-
-        private static void Advance(int i)
-        {
-            var (owner, routine, _) = routines[i];
-            if (!owner || !routine.MoveNext())
-            {
-                routines.RemoveAt(i);
-                return;
-            }
-            float wake = routine.Current is WaitForSeconds w ? Time.time + w.seconds : Time.time + Time.fixedDeltaTime * 0.5f;
-            routines[i] = (owner, routine, wake);
-        }
-
         internal static void DestroyLater(Object o)
         {
             if (!pendingDestroy.Contains(o)) pendingDestroy.Add(o);
@@ -184,9 +148,6 @@ namespace UnityEngine
         public static float fixedTime { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float unscaledTime => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 }

@@ -32,8 +32,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public Rendering.IndexFormat indexFormat { get; set; }
         public int vertexCount => verticesValue.Length;
-        public int subMeshCount => 1;
-        public int[] GetTriangles(int submesh) => triangles;
 
         public void RecalculateBounds()
         {
@@ -71,14 +69,10 @@ namespace UnityEngine
         }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         // Nothing is drawn; an enabled renderer on an active object counts as seen.
         public bool isVisible => enabled && gameObject.activeInHierarchy;
     }
-
-    public class MeshRenderer : Renderer { }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -95,15 +89,6 @@ namespace UnityEngine
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
-    public class TrailRenderer : Renderer { }
-    public class LineRenderer : Renderer { }
-
-    public class Light : Behaviour
-    {
-        public Color color = Color.white;
-        public float range = 10f;
-        public float intensity = 1f;
-    }
 
     public class Shader : Object
     {
@@ -118,7 +103,6 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
-        private readonly HashSet<string> keywords = new HashSet<string>();
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
 
@@ -129,24 +113,17 @@ namespace UnityEngine
             name = source.name;
             renderQueue = source.renderQueue;
             foreach (var p in source.properties) properties[p.Key] = p.Value;
-            foreach (var k in source.keywords) keywords.Add(k);
         }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string name) => properties.ContainsKey(name);
         public void SetFloat(string name, float value) => properties[name] = value;
         public float GetFloat(string name) => properties.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => properties[name] = (float)value;
         public void SetColor(string name, Color value) => properties[name] = value;
         public Color GetColor(string name) => properties.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
         public void SetTexture(string name, Texture value) => properties[name] = value;
         public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
-        public void SetVector(string name, Vector4 value) => properties[name] = value;
-        public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -188,9 +165,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
@@ -206,7 +180,6 @@ namespace UnityEngine
     {
         public TextAsset(string text) { this.text = text; }
         public string text { get; }
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
     }
 
     public struct Keyframe
@@ -220,7 +193,6 @@ namespace UnityEngine
         public Keyframe[] keys;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
-        public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => Linear(t0, v0, t1, v1);
         public float Evaluate(float t)
         {
             if (keys == null || keys.Length == 0) return 0f;
@@ -260,7 +232,6 @@ namespace UnityEngine
         private readonly Dictionary<int, string> playing = new Dictionary<int, string>();
         public string[] layerNames = { "Base Layer", "Body", "Gesture, Override", "Gesture, Additive", "Pounce, Override", "Tail, Override", "Claws, Override", "Flinch" };
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
 
         public void SetFloat(string name, float value) => parameters[name] = value;
         public void SetFloat(int id, float value) => parameters[id.ToString()] = value;
@@ -269,16 +240,8 @@ namespace UnityEngine
         public float GetFloat(int id) => GetFloat(id.ToString());
         public void SetBool(string name, bool value) => parameters[name] = value;
         public void SetBool(int id, bool value) => parameters[id.ToString()] = value;
-        public bool GetBool(string name) => parameters.TryGetValue(name, out var v) && v is bool b && b;
-        public void SetInteger(string name, int value) => parameters[name] = value;
         public void SetTrigger(string name) => parameters[name] = true;
-        public void ResetTrigger(string name) => parameters.Remove(name);
         public int GetLayerIndex(string layerName) => Array.IndexOf(layerNames, layerName);
-        public void SetLayerWeight(int layer, float weight) { }
         public void Play(string state, int layer = -1, float normalizedTime = 0f) => playing[layer] = state;
-        public void CrossFadeInFixedTime(string state, float duration, int layer = -1) => playing[layer] = state;
-        public string Playing(int layer) => playing.TryGetValue(layer, out var s) ? s : null;
-        public void Update(float deltaTime) { }
-        public void Rebind() { }
     }
 }

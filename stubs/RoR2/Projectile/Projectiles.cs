@@ -71,7 +71,7 @@ namespace RoR2.Projectile
         // An enemy hurt box within radius of the point, if any.
         internal HurtBox FindEnemy(Vector3 point, float radius) => HurtBox.All.FirstOrDefault(h =>
             h.healthComponent.gameObject != owner && FriendlyFireManager.ShouldDirectHitProceed(h.healthComponent, teamIndex)
-            && (h.collider ? h.collider.Overlaps(point, radius) : (h.transform.position - point).magnitude <= radius));
+            && h.Within(point, radius));
     }
 
     public class ProjectileDamage : MonoBehaviour
@@ -231,8 +231,7 @@ namespace RoR2.Projectile
                 foreach (var hurtBox in HurtBox.All.ToList())
                 {
                     if (controller && (hurtBox.healthComponent.gameObject == controller.owner || !FriendlyFireManager.ShouldDirectHitProceed(hurtBox.healthComponent, controller.teamIndex))) continue;
-                    var collider = hurtBox.collider;
-                    if (collider ? !collider.Overlaps(transform.position, reach) : (hurtBox.transform.position - transform.position).magnitude > reach) continue;
+                    if (!hurtBox.Within(transform.position, reach)) continue;
                     var info = ProjectileDamageHelper.Info(gameObject, hurtBox.transform.position, damageCoefficient / Mathf.Max(0.01f, fireFrequency));
                     info.procCoefficient = overlapProcCoefficient;
                     info.force = Vector3.zero;
