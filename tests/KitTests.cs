@@ -21,6 +21,19 @@ namespace Xenomorph.Tests
 
             Assert.Equal(2f * 1.4f * xeno.damage, Lost(beetle), 2);
             Assert.Equal("Idle", State(xeno, "Claws"));
+
+            // At nothing: no one is hurt and nothing is logged.
+            beetle.healthComponent.Suicide();
+            var log = new System.IO.StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(log);
+            try
+            {
+                Press("skill1");
+                PlayerLoop.Run(0.6f);
+            }
+            finally { System.Console.SetOut(console); }
+            Assert.Equal("", log.ToString());
         }
 
         [Fact]
@@ -34,6 +47,13 @@ namespace Xenomorph.Tests
 
             Assert.Equal(10f * xeno.damage, Lost(beetle), 2);
             Assert.Equal("StunState", State(beetle, "Body"));
+
+            // A quick tap, once the stab is ready again, does about 3x.
+            PlayerLoop.Run(4f);
+            float before = Lost(beetle);
+            Press("skill2", 0.01f);
+            PlayerLoop.Run(0.5f);
+            Assert.InRange(Lost(beetle) - before, 3f * xeno.damage, 3.2f * xeno.damage);
         }
 
         [Fact]
