@@ -28,7 +28,6 @@ namespace Xenomorph
         public static NetworkSoundEventDef TailStabImpactSound { get; private set; }
         public static BuffDef AmbushBuff { get; private set; }
         public static BuffDef AcidBleedBuff { get; private set; }
-        public static SurvivorDef Survivor { get; private set; }
 
         private readonly AssetBundle bundle;
         private readonly ContentPack pack = new ContentPack();
@@ -76,17 +75,18 @@ namespace Xenomorph
             }
             pack.skillDefs.Add(skillDefs.ToArray());
 
-            Survivor = ScriptableObject.CreateInstance<SurvivorDef>();
-            Survivor.cachedName = "Xenomorph";
-            Survivor.bodyPrefab = body;
-            Survivor.displayPrefab = display;
-            Survivor.primaryColor = new Color(0.35f, 0.4f, 0.45f);
-            Survivor.displayNameToken = TokenPrefix + "NAME";
-            Survivor.descriptionToken = TokenPrefix + "DESCRIPTION";
-            Survivor.outroFlavorToken = TokenPrefix + "OUTRO";
-            Survivor.mainEndingEscapeFailureFlavorToken = TokenPrefix + "FAIL";
-            Survivor.desiredSortPosition = 10f;
-            pack.survivorDefs.Add(new[] { Survivor });
+            var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
+            survivor.cachedName = "Xenomorph";
+            survivor.bodyPrefab = body;
+            survivor.displayPrefab = display;
+            survivor.primaryColor = new Color(0.35f, 0.4f, 0.45f);
+            survivor.displayNameToken = TokenPrefix + "NAME";
+            survivor.descriptionToken = TokenPrefix + "DESCRIPTION";
+            survivor.outroFlavorToken = TokenPrefix + "OUTRO";
+            survivor.mainEndingEscapeFailureFlavorToken = TokenPrefix + "FAIL";
+            // The Life Cycle sorts right after it, at 10.02.
+            survivor.desiredSortPosition = 10f;
+            pack.survivorDefs.Add(new[] { survivor });
             pack.bodyPrefabs.Add(new[] { body });
             AddLanguage();
 
