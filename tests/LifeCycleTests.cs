@@ -73,6 +73,12 @@ namespace Xenomorph.Tests
             Assert.False(body);
             Assert.Equal(2, drone.inventory.GetItemCount(ItemCatalog.FindItemIndex("Hoof")));
             Assert.Equal(0, drone.GetBuffCount(LifeCycle.ProgressBuff));
+
+            // The Drone's model is shed as a ragdoll when it grows on.
+            var droneModel = drone.modelLocator.modelTransform;
+            PlayerLoop.Run(2.5f);
+            DebugEvolve();
+            Assert.True(droneModel && !droneModel.parent && droneModel.GetComponent<RagdollController>().ragdolled);
         }
 
         [Fact]

@@ -145,12 +145,14 @@ namespace UnityEngine
         internal void DestroyHierarchy()
         {
             if (destroyed) return;
-            foreach (Transform child in transform.Cast<Transform>().ToList()) child.gameObject.DestroyHierarchy();
+            // The object's own scripts hear of it first, while its children still stand; a child
+            // they detach is spared.
             if (Live)
             {
                 foreach (var mb in components.OfType<MonoBehaviour>().ToList()) PlayerLoop.Call(mb, "OnDisable");
                 foreach (var mb in components.OfType<MonoBehaviour>().ToList()) PlayerLoop.Call(mb, "OnDestroy");
             }
+            foreach (Transform child in transform.Cast<Transform>().ToList()) child.gameObject.DestroyHierarchy();
             transform.SetParent(null, false);
             foreach (var c in components) c.destroyed = true;
             destroyed = true;
