@@ -211,18 +211,13 @@ namespace RoR2
         {
             public Transform transform;
             public Vector3 position, previous;
-            public Quaternion restRotation;
-            public Vector3 offset;
         }
 
         private List<Particle> m_Particles = new List<Particle>();
         private Vector3 lastRootPosition;
 
-        private void Start() => Setup();
-
-        private void Setup()
+        private void Start()
         {
-            m_Particles.Clear();
             if (!m_Root) return;
             Add(m_Root);
             lastRootPosition = transform.position;
@@ -230,7 +225,7 @@ namespace RoR2
 
         private void Add(Transform bone)
         {
-            m_Particles.Add(new Particle { transform = bone, position = bone.position, previous = bone.position, restRotation = bone.localRotation });
+            m_Particles.Add(new Particle { transform = bone, position = bone.position, previous = bone.position });
             foreach (Transform child in bone)
             {
                 if (m_Exclusions == null || !m_Exclusions.Contains(child)) Add(child);
@@ -242,20 +237,18 @@ namespace RoR2
             if (m_Particles.Count == 0) return;
             var moved = transform.position - lastRootPosition;
             lastRootPosition = transform.position;
-            foreach (var p in m_Particles)
+            // The root stays where the pose puts it; each bone below keeps part of its own momentum,
+            // lags behind the body's movement by its inertia, and is pulled back toward its pose.
+            foreach (var p in m_Particles.Skip(1))
             {
-                // The particle keeps part of its own momentum, is pulled toward its rest position, and
-                // lags behind the body's movement by its inertia.
                 var rest = p.transform.position;
                 var velocity = (p.position - p.previous) * (1f - m_Damping);
                 p.previous = p.position;
                 p.position += velocity + moved * m_Inert + (m_Gravity + m_Force) * Time.deltaTime * Time.deltaTime;
                 p.position += (rest - p.position) * Mathf.Clamp01(m_Elasticity + m_Stiffness);
-                p.offset = p.position - rest;
+                p.transform.position = p.position;
             }
         }
-
-        // How far each bone currently hangs from its rest position.
     }
 
     // Named by a using static in the mod; nothing of it is called.
