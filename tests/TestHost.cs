@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using RoR2;
 using UnityEngine;
 using Xunit;
@@ -23,6 +24,8 @@ namespace Xenomorph.Tests
             try { GameHost.Boot(typeof(XenomorphMain).Assembly.Location); }
             finally { Console.SetOut(console); }
             BootLog = log.ToString();
+            // No critical hits, so every hit deals exactly what its skill says.
+            foreach (var body in LifeCycle.Bodies.Append(BodyCatalog.FindBodyPrefab("XenomorphBody"))) body.GetComponent<CharacterBody>().baseCrit = 0f;
         }
 
         // A run as the survivor, past its spawn, aiming ahead.
