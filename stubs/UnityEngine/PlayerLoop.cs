@@ -18,9 +18,6 @@ namespace UnityEngine
         private static readonly List<Object> pendingDestroy = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
-        // Raised after each fixed step's scripts, for the game's physics and hooks.
-        public static event Action onFixedStep;
-
         // Builds assets: what is made inside counts as a prefab, not a scene object.
         public static T AsAsset<T>(Func<T> build)
         {
@@ -35,14 +32,12 @@ namespace UnityEngine
             Time.time += Time.fixedDeltaTime;
             Time.fixedTime = Time.time;
             Time.deltaTime = Time.fixedDeltaTime;
-            Time.frameCount++;
             Input.BeginFrame();
             var live = LiveBehaviours();
             foreach (var mb in live) StartIfNeeded(mb);
             live = LiveBehaviours();
             foreach (var mb in live) if (Runs(mb)) Call(mb, "FixedUpdate");
             Physics.Simulate(Time.fixedDeltaTime);
-            onFixedStep?.Invoke();
             foreach (var mb in LiveBehaviours()) { StartIfNeeded(mb); if (Runs(mb)) Call(mb, "Update"); }
             RunScheduled();
             foreach (var animator in sceneObjects.Where(g => g.Live).SelectMany(g => g.components.OfType<Animator>()).ToList()) animator.Evaluate();
@@ -148,6 +143,5 @@ namespace UnityEngine
         public static float fixedTime { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
-        public static int frameCount { get; internal set; }
     }
 }

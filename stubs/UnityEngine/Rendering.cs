@@ -205,7 +205,7 @@ namespace UnityEngine
         }
     }
 
-    // Records the parameters and the last state played on each layer; no clips run, but each frame
+    // Records the parameters; no clips run, but each frame
     // it puts the skeleton back in its rest pose, as playing a clip rewrites the pose.
     public class Animator : Behaviour
     {
@@ -229,7 +229,6 @@ namespace UnityEngine
         }
 
         private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
-        private readonly Dictionary<int, string> playing = new Dictionary<int, string>();
         public string[] layerNames = { "Base Layer", "Body", "Gesture, Override", "Gesture, Additive", "Pounce, Override", "Tail, Override", "Claws, Override", "Flinch" };
         public float speed { get; set; } = 1f;
 
@@ -242,6 +241,6 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => parameters[id.ToString()] = value;
         public void SetTrigger(string name) => parameters[name] = true;
         public int GetLayerIndex(string layerName) => Array.IndexOf(layerNames, layerName);
-        public void Play(string state, int layer = -1, float normalizedTime = 0f) => playing[layer] = state;
+        public void Play(string state, int layer = -1, float normalizedTime = 0f) { }
     }
 }
