@@ -36,6 +36,7 @@ namespace Example
 
         private static void Run(string[] w)
         {
+            if (w[0] != "start" && w[0] != "wait" && !GameHost.player) throw new InvalidOperationException("start a run first");
             switch (w[0])
             {
                 case "start":
