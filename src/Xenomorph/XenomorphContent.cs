@@ -236,7 +236,6 @@ namespace Xenomorph
                 configuration.SetValue(field, value);
             }
             pack.entityStateConfigurations.Add(new[] { configuration });
-            pack.entityStateTypes.Add(new[] { typeof(T) });
         }
 
         private Sprite Icon(string textureName)

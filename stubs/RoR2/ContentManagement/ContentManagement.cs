@@ -16,7 +16,6 @@ namespace RoR2.ContentManagement
     {
         private readonly List<T> items = new List<T>();
         public int Length => items.Count;
-        public T this[int i] => items[i];
         public void Add(T[] assets) => items.AddRange(assets);
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
@@ -35,7 +34,6 @@ namespace RoR2.ContentManagement
         public NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
         public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
         public NamedAssetCollection<NetworkSoundEventDef> networkSoundEventDefs = new NamedAssetCollection<NetworkSoundEventDef>();
-        public NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
         public NamedAssetCollection<EntityStateConfiguration> entityStateConfigurations = new NamedAssetCollection<EntityStateConfiguration>();
 
         public static void Copy(ContentPack from, ContentPack to)
