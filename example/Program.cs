@@ -67,6 +67,14 @@ namespace Example
                     if (item == ItemIndex.None) throw new KeyNotFoundException("No item named " + w[1]);
                     GameHost.player.inventory.GiveItem(item, int.Parse(w[2]));
                     break;
+                case "hurt":
+                    // A hit from the world: no attacker, at the victim.
+                    var near = GameHost.playerBody ? GameHost.playerBody.transform.position : Vector3.zero;
+                    var victim = w[1] == "player" ? GameHost.playerBody : UnityEngine.Object.FindObjectsOfType<CharacterBody>()
+                        .Where(b => b.name.Replace("(Clone)", "") == w[1] && b.healthComponent.alive).OrderBy(b => (b.transform.position - near).sqrMagnitude).FirstOrDefault();
+                    if (!victim) throw new KeyNotFoundException("No living body named " + w[1]);
+                    victim.healthComponent.TakeDamage(new DamageInfo { damage = F(w[2]), position = victim.corePosition });
+                    break;
                 case "wait": PlayerLoop.Run(F(w[1])); break;
                 case "stage": GameHost.NextStage(); break;
                 case "status": Status(); break;
@@ -91,6 +99,8 @@ namespace Example
                 }
                 var items = GameHost.player.inventory.All.Select(i => ItemCatalog.GetItemDef(i.item).name + " x" + i.count).ToArray();
                 if (items.Length > 0) Console.WriteLine("  items: " + string.Join(", ", items));
+                var rig = CameraRigController.readOnlyInstancesList.FirstOrDefault(r => r.target == body.gameObject);
+                if (rig) Console.WriteLine($"  camera at {rig.currentCameraState.position}");
             }
             else Console.WriteLine("player: no body");
             foreach (var other in UnityEngine.Object.FindObjectsOfType<CharacterBody>().Where(b => b != body))

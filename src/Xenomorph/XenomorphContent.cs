@@ -214,7 +214,7 @@ namespace Xenomorph
         {
             GameObject swing = Effect("XenoSwing");
             Configure<XenoBaseState>(("acidBloodPrefab", AcidBloodPrefab));
-            Configure<XenoClimbState>(("acidBloodPrefab", AcidBloodPrefab));
+            Configure<XenoClimbState>(("acidBloodPrefab", AcidBloodPrefab), ("cameraParams", bundle.LoadAsset<CharacterCameraParams>("ccpXenoClimb")));
             Configure<XenoLeapState>(("acidBloodPrefab", AcidBloodPrefab),
                 ("blastImpactEffectPrefab", Effect("XenoPounceImpact")), ("blastEffectPrefab", Effect("XenoPounceBlast")));
             Configure<ClawSwipeState>(("impactSound", ClawImpactSound), ("swingEffectPrefab", swing),

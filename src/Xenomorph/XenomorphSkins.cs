@@ -217,9 +217,9 @@ namespace Xenomorph
             // With fewer than two matched bones, every candidate is skipped and the identity comes
             // back.
             var conversion = SolveAxisConversion(samplesB, samplesU, out float relativeError);
-            XenomorphMain.LogInfo($"Extinction mesh: {positions.Count / 3} tris, {samplesB.Count} bones matched, fit error {relativeError:P2}");
+            XenomorphMain.LogInfo($"{name ?? "Extinction"} mesh: {positions.Count / 3} tris, {samplesB.Count} bones matched, fit error {relativeError:P2}");
             if (relativeError > 0.02f)
-                XenomorphMain.LogWarning("Extinction skin: Blender-to-Unity bone fit is poor; the skin may look wrong.");
+                XenomorphMain.LogWarning($"{name ?? "Extinction"} skin: Blender-to-Unity bone fit is poor; the skin may look wrong.");
 
             // A negative determinant means the chosen axes mirror the mesh, so the winding below
             // is reversed to match.

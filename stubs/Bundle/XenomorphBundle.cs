@@ -42,6 +42,10 @@ namespace XenomorphAssets
                 assets.Add(Placeholder.Effect(name));
             }
             assets.Add(Placeholder.Projectile("XenoAcidBlood", 8f, true, 1.5f, Placeholder.Zone("XenoAcidPool", 1.5f, 3f)));
+            // The climb's view, pulled further back than the body's own.
+            var climbCamera = Placeholder.Asset<CharacterCameraParams>("ccpXenoClimb");
+            climbCamera.data.idealLocalCameraPos = new BlendableVector3(new Vector3(0f, 1f, -15f));
+            assets.Add(climbCamera);
             assets.Add(XenoBody());
             assets.Add(Display());
             return assets;
@@ -67,8 +71,13 @@ namespace XenomorphAssets
                 bones.Add(($"{side}_Leg_HipSHJnt", "ROOTSHJnt", new Vector3(0.2f * x, 0.95f, 0f)));
                 bones.Add(($"{side}_Leg_KneeSHJnt", $"{side}_Leg_HipSHJnt", new Vector3(0.22f * x, 0.5f, 0.15f)));
                 bones.Add(($"{side}_Leg_AnkleSHJnt", $"{side}_Leg_KneeSHJnt", new Vector3(0.22f * x, 0.08f, -0.1f)));
-                bones.Add(($"{side}_UpperBackTube_AuxSHJnt", "Spine_02SHJnt", new Vector3(0.2f * x, 1.9f, -0.3f)));
-                bones.Add(($"{side}_LowerBackTube_AuxSHJnt", "Spine_02SHJnt", new Vector3(0.2f * x, 1.6f, -0.3f)));
+                // Each back tube is a short chain: its root and two bones toward the tip.
+                foreach (var (tube, y) in new[] { ("Upper", 1.9f), ("Lower", 1.6f) })
+                {
+                    bones.Add(($"{side}_{tube}BackTube_AuxSHJnt", "Spine_02SHJnt", new Vector3(0.2f * x, y, -0.3f)));
+                    bones.Add(($"{side}_{tube}BackTube_Aux1SHJnt", $"{side}_{tube}BackTube_AuxSHJnt", new Vector3(0.2f * x, y + 0.05f, -0.45f)));
+                    bones.Add(($"{side}_{tube}BackTube_Aux2SHJnt", $"{side}_{tube}BackTube_Aux1SHJnt", new Vector3(0.2f * x, y + 0.1f, -0.6f)));
+                }
             }
             for (int n = 1; n <= 24; n++)
             {
@@ -145,19 +154,21 @@ namespace XenomorphAssets
 
             // The back tubes and the tail end carry a plain marker at their tips.
             var tips = new Dictionary<string, Transform>();
-            foreach (var (name, bone) in new[] { ("TubeULEnd", "l_UpperBackTube_AuxSHJnt"), ("TubeUREnd", "r_UpperBackTube_AuxSHJnt"),
-                ("TubeDLEnd", "l_LowerBackTube_AuxSHJnt"), ("TubeDREnd", "r_LowerBackTube_AuxSHJnt"), ("TailTip", "Tail24_SHJnt") })
+            foreach (var (name, bone) in new[] { ("TubeULEnd", "l_UpperBackTube_Aux2SHJnt"), ("TubeUREnd", "r_UpperBackTube_Aux2SHJnt"),
+                ("TubeDLEnd", "l_LowerBackTube_Aux2SHJnt"), ("TubeDREnd", "r_LowerBackTube_Aux2SHJnt"), ("TailTip", "Tail24_SHJnt") })
             {
                 tips[name] = Placeholder.Child(bones[bone], name, new Vector3(0f, 0f, -0.15f));
             }
             var mouth = Placeholder.Child(bones["Head_SHJnt"], "MuzzleMouth", new Vector3(0f, -0.1f, 0.3f));
             var aim = Placeholder.Child(t, "HitboxAim", new Vector3(0f, 1.3f, 0f));
-            Placeholder.HitBoxes(model, "ClawSwipeHitBox", aim, new Vector3(0f, 0f, 1.25f), new Vector3(3f, 2.5f, 2.5f));
-            Placeholder.HitBoxes(model, "TailStabHitBox", aim, new Vector3(0f, 0f, 2.5f), new Vector3(1.6f, 1.6f, 5f));
-            Placeholder.HitBoxes(model, "HeadbiteHitbox", aim, new Vector3(0f, 0f, 1f), new Vector3(1.5f, 1.5f, 2f));
+            var claw = Placeholder.HitBoxes(model, "ClawSwipeHitBox", aim, new Vector3(0f, 0f, 1.25f), new Vector3(3f, 2.5f, 2.5f));
+            var stab = Placeholder.HitBoxes(model, "TailStabHitBox", aim, new Vector3(0f, 0f, 2.5f), new Vector3(1.6f, 1.6f, 5f));
+            var bite = Placeholder.HitBoxes(model, "HeadbiteHitbox", aim, new Vector3(0f, 0f, 1f), new Vector3(1.5f, 1.5f, 2f));
 
             var children = new List<(string, Transform)>
             {
+                // The hit boxes double as the muzzles of their attacks' effects.
+                (claw.groupName, claw.hitBoxes[0].transform), (stab.groupName, stab.hitBoxes[0].transform), (bite.groupName, bite.hitBoxes[0].transform),
                 ("HitboxAim", aim), ("Head", bones["Head_SHJnt"]), ("MuzzleMouth", mouth), ("TailTip", tips["TailTip"]), ("TailEnd", tips["TailTip"]),
                 ("Chest", bones["Spine_02SHJnt"]), ("TopSpine", bones["Spine_02SHJnt"]), ("Stomach", bones["Spine_01SHJnt"]), ("Hip", bones["ROOTSHJnt"]),
                 ("TubeULEnd", tips["TubeULEnd"]), ("TubeUREnd", tips["TubeUREnd"]), ("TubeDLEnd", tips["TubeDLEnd"]), ("TubeDREnd", tips["TubeDREnd"]),

@@ -1,6 +1,7 @@
-// Stand-in for the game's camera: rigs that follow a target and take an override camera state
-// provider, and the body's camera parameters with their override requests.
+// Stand-in for the game's camera: rigs that follow a target from its camera parameters and take an
+// override camera state provider, and the body's camera parameters with their override requests.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -55,8 +56,15 @@ namespace RoR2
             var own = new CameraState { rotation = Quaternion.identity, fov = 60f };
             if (target)
             {
-                own.position = target.transform.position + Vector3.up * 2f - target.transform.forward * 6f;
                 own.rotation = Quaternion.LookRotation(target.transform.forward);
+                // The view sits at the target's camera params' ideal place from its pivot.
+                var targetParams = target.GetComponent<CameraTargetParams>();
+                if (targetParams && targetParams.cameraParams)
+                {
+                    var pivot = targetParams.cameraPivotTransform ? targetParams.cameraPivotTransform.position : target.transform.position;
+                    own.position = pivot + own.rotation * targetParams.currentCameraParamsData.idealLocalCameraPos.value;
+                }
+                else own.position = target.transform.position + Vector3.up * 2f - target.transform.forward * 6f;
             }
             if (overrideCam != null && !float.IsInfinity(blendSpeed)) overrideBlend = Mathf.Clamp01(overrideBlend + blendSpeed * Time.deltaTime);
             if (overrideCam != null && overrideBlend <= 0f && blendSpeed < 0f) overrideCam = null;
@@ -112,18 +120,22 @@ namespace RoR2
             public bool isValid => target != null;
         }
 
-        private readonly List<object> overrides = new List<object>();
+        private readonly List<(object key, CameraParamsOverrideRequest request)> overrides = new List<(object, CameraParamsOverrideRequest)>();
+
+        // The highest-priority override's data, else the body's own params.
+        public CharacterCameraParamsData currentCameraParamsData =>
+            overrides.Count > 0 ? overrides.OrderBy(o => o.request.priority).Last().request.cameraParamsData : cameraParams ? cameraParams.data : default;
 
         public CameraParamsOverrideHandle AddParamsOverride(CameraParamsOverrideRequest request, float transitionDuration = 0.2f)
         {
             var key = new object();
-            overrides.Add(key);
+            overrides.Add((key, request));
             return new CameraParamsOverrideHandle { target = key };
         }
 
         public CameraParamsOverrideHandle RemoveParamsOverride(CameraParamsOverrideHandle handle, float transitionDuration = 0.2f)
         {
-            overrides.Remove(handle.target);
+            overrides.RemoveAll(o => o.key == handle.target);
             return default;
         }
     }

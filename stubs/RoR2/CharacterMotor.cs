@@ -192,5 +192,11 @@ namespace RoR2
             get => _modelTransform;
             set => _modelTransform = value;
         }
+
+        // While the flag is on, the model follows its base each frame.
+        private void LateUpdate()
+        {
+            if (autoUpdateModelTransform && _modelTransform && modelBaseTransform) _modelTransform.SetPositionAndRotation(modelBaseTransform.position, modelBaseTransform.rotation);
+        }
     }
 }

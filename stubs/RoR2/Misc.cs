@@ -46,7 +46,7 @@ namespace RoR2
             var locator = owner.GetComponent<ModelLocator>();
             var childLocator = locator && locator.modelTransform ? locator.modelTransform.GetComponent<ChildLocator>() : null;
             var muzzle = childLocator ? childLocator.FindChild(muzzleName) : null;
-            SpawnEffect(prefab, new EffectData { origin = muzzle ? muzzle.position : owner.transform.position }, transmit);
+            if (muzzle) SpawnEffect(prefab, new EffectData { origin = muzzle.position }, transmit);
         }
 
         public static void SimpleSoundEffect(NetworkSoundEventIndex index, Vector3 position, bool transmit) =>

@@ -238,14 +238,17 @@ namespace RoR2
             var moved = transform.position - lastRootPosition;
             lastRootPosition = transform.position;
             // The root stays where the pose puts it; each bone below keeps part of its own momentum,
-            // lags behind the body's movement by its inertia, and is pulled back toward its pose.
+            // lags behind the body's movement by its inertia, is pulled back toward its pose by its
+            // elasticity, and strays from the pose at most a share of its length that stiffness sets.
             foreach (var p in m_Particles.Skip(1))
             {
                 var rest = p.transform.position;
                 var velocity = (p.position - p.previous) * (1f - m_Damping);
                 p.previous = p.position;
                 p.position += velocity + moved * m_Inert + (m_Gravity + m_Force) * Time.deltaTime * Time.deltaTime;
-                p.position += (rest - p.position) * Mathf.Clamp01(m_Elasticity + m_Stiffness);
+                p.position += (rest - p.position) * m_Elasticity;
+                float reach = Vector3.Distance(rest, p.transform.parent.position) * (1f - m_Stiffness) * 2f;
+                if ((p.position - rest).magnitude > reach) p.position = rest + (p.position - rest).normalized * reach;
                 p.transform.position = p.position;
             }
         }

@@ -189,9 +189,9 @@ namespace RoR2
         {
             if (holdingCooldown)
             {
-                // Held until the skill's state has left its machine.
-                if (stateMachine && stateMachine.IsInMainState()) holdingCooldown = false;
-                else return;
+                // Held while the skill's state is pending or running in its machine.
+                if (stateMachine && (stateMachine.HasPendingState() || stateMachine.state?.GetType() == skillDef.activationState.stateType)) return;
+                holdingCooldown = false;
             }
             if (stock >= maxStock) return;
             rechargeStopwatch += dt;

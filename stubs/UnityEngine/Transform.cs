@@ -10,7 +10,13 @@ namespace UnityEngine
         private Transform parentValue;
         private readonly List<Transform> children = new List<Transform>();
         public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        private Quaternion localRotationValue = Quaternion.identity;
+        public Quaternion localRotation
+        {
+            get => localRotationValue;
+            // Kept unit length, as the engine keeps it.
+            set => localRotationValue = value.normalized;
+        }
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent
