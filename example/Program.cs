@@ -91,6 +91,12 @@ namespace Example
                 }
                 var items = GameHost.player.inventory.All.Select(i => ItemCatalog.GetItemDef(i.item).name + " x" + i.count).ToArray();
                 if (items.Length > 0) Console.WriteLine("  items: " + string.Join(", ", items));
+                var model = body.modelLocator.modelTransform.GetComponent<CharacterModel>();
+                var renderer = (SkinnedMeshRenderer)model.baseRendererInfos[0].renderer;
+                Console.WriteLine($"  mesh: {renderer.sharedMesh.name}, {renderer.sharedMesh.vertexCount} vertices");
+                Console.WriteLine($"  material: {renderer.sharedMaterial.name} colour {renderer.sharedMaterial.color}");
+                Console.WriteLine($"  scale: {model.transform.localScale}");
+                foreach (var display in model.itemDisplays) Console.WriteLine($"  item display {display.instance.name.Replace("(Clone)", "")} on {display.childName} ({display.instance.transform.parent.name})");
             }
             else Console.WriteLine("player: no body");
             foreach (var other in UnityEngine.Object.FindObjectsOfType<CharacterBody>().Where(b => b != body))

@@ -34,6 +34,8 @@ namespace RoR2
         public float sprintingSpeedMultiplier = 1.45f;
 
         public BodyIndex bodyIndex { get; set; } = BodyIndex.None;
+        // The loadout's skin for this body, which the model's skin controller applies.
+        public int skinIndex;
         public float level { get; set; } = 1f;
         public float maxHealth { get; private set; }
         public float regen { get; private set; }

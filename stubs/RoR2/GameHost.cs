@@ -32,8 +32,8 @@ namespace RoR2
             ContentManager.LoadAll(VanillaContent.Build());
         }
 
-        // A new run as the named survivor: the slots take the chosen variants, the body spawns at
-        // the origin facing +z.
+        // A new run as the named survivor: the slots take the chosen variants and the survivor's body
+        // the chosen skin ("skin"); the body spawns at the origin facing +z.
         public static CharacterBody StartRun(string survivorName, IDictionary<string, int> loadout = null, Vector3 position = default)
         {
             var survivor = SurvivorCatalog.FindSurvivorDef(survivorName);
@@ -53,6 +53,7 @@ namespace RoR2
             player.bodyPrefab = survivor.bodyPrefab;
             player.teamIndex = TeamIndex.Player;
             player.loadout = new Dictionary<string, int>(loadout ?? new Dictionary<string, int>());
+            if (player.loadout.TryGetValue("skin", out int skin)) player.skins[survivor.bodyPrefab.name] = skin;
             master.AddComponent<Inventory>();
             var user = new GameObject("NetworkUser").AddComponent<NetworkUser>();
             Object.DontDestroyOnLoad(user);

@@ -16,6 +16,8 @@ namespace RoR2
         public bool isBoss;
         // The skill variant chosen for each slot, by the slot's skillName or primary/secondary/utility/special.
         public Dictionary<string, int> loadout = new Dictionary<string, int>();
+        // The skin chosen for each body, by the body's name; a body not listed wears skin 0.
+        public Dictionary<string, int> skins = new Dictionary<string, int>();
         private GameObject bodyInstance;
 
         public Inventory inventory => GetComponent<Inventory>();
@@ -31,6 +33,7 @@ namespace RoR2
             var body = go.GetComponent<CharacterBody>();
             body.master = this;
             body.bodyIndex = BodyCatalog.FindBodyIndex(bodyPrefab);
+            body.skinIndex = skins.TryGetValue(bodyPrefab.name, out int skin) ? skin : 0;
             var team = go.GetComponent<TeamComponent>();
             if (team) team.teamIndex = teamIndex;
             var direction = go.GetComponent<CharacterDirection>();

@@ -1,6 +1,7 @@
-// Stand-in for the game's character models: CharacterModel (renderer infos, item display rule set,
-// visibility), skins (SkinDef applies its materials, meshes and activations), the child locator,
-// item display rules, the ragdoll, spring bones, temporary overlays and animator parameter names.
+// Stand-in for the game's character models: CharacterModel (renderer infos, the held items' displays
+// from its rule set, visibility), skins (SkinDef applies its materials, meshes and activations; the
+// skin controller puts on the body's skin), the child locator, item display rules, the ragdoll,
+// spring bones, temporary overlays and animator parameter names.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,12 +27,58 @@ namespace RoR2
         public bool autoPopulateLightInfos = true;
         public int invisibilityCount;
         public bool isVisible => invisibilityCount <= 0;
+        // The held items' display objects, each with its item and the child it sits on, and the
+        // limbs the held items' masks hide.
+        public readonly List<(ItemIndex item, string childName, GameObject instance)> itemDisplays = new List<(ItemIndex, string, GameObject)>();
+        public LimbFlags limbMask { get; private set; }
 
         private void Awake()
         {
             foreach (var info in baseRendererInfos)
             {
                 if (info.renderer && info.defaultMaterial) info.renderer.sharedMaterial = info.defaultMaterial;
+            }
+        }
+
+        private void Start()
+        {
+            if (!body) return;
+            body.onInventoryChanged += UpdateItemDisplay;
+            UpdateItemDisplay();
+        }
+
+        // Each held item shows its rules: a copy of the follower prefab on the child the rule names,
+        // at the rule's local position, angles and scale, or its limb mask. An item no longer held
+        // loses its displays.
+        private void UpdateItemDisplay()
+        {
+            var inventory = body.inventory;
+            var locator = GetComponent<ChildLocator>();
+            limbMask = LimbFlags.None;
+            foreach (var group in itemDisplayRuleSet ? itemDisplayRuleSet.keyAssetRuleGroups : new ItemDisplayRuleSet.KeyAssetRuleGroup[0])
+            {
+                var item = group.keyAsset as ItemDef;
+                if (!item || group.displayRuleGroup.isEmpty) continue;
+                bool shown = itemDisplays.Any(d => d.item == item.itemIndex);
+                if (!inventory || inventory.GetItemCount(item) <= 0)
+                {
+                    foreach (var display in itemDisplays.Where(d => d.item == item.itemIndex)) Destroy(display.instance);
+                    itemDisplays.RemoveAll(d => d.item == item.itemIndex);
+                    continue;
+                }
+                foreach (var rule in group.displayRuleGroup.rules)
+                {
+                    var parent = locator ? locator.FindChild(rule.childName) : null;
+                    if (rule.ruleType == ItemDisplayRuleType.LimbMask) limbMask |= rule.limbMask;
+                    else if (!shown && rule.followerPrefab && parent)
+                    {
+                        var instance = Instantiate(rule.followerPrefab, parent);
+                        instance.transform.localPosition = rule.localPos;
+                        instance.transform.localRotation = Quaternion.Euler(rule.localAngles);
+                        instance.transform.localScale = rule.localScale;
+                        itemDisplays.Add((item.itemIndex, rule.childName, instance));
+                    }
+                }
             }
         }
     }
@@ -112,6 +159,13 @@ namespace RoR2
     {
         public SkinDef[] skins = new SkinDef[0];
         public CharacterModel characterModel => GetComponent<CharacterModel>();
+
+        // The model puts on its body's skin from the loadout.
+        private void Start()
+        {
+            var body = characterModel ? characterModel.body : null;
+            if (body && body.skinIndex < skins.Length) skins[body.skinIndex].Apply(gameObject);
+        }
     }
 
     public class ChildLocator : MonoBehaviour

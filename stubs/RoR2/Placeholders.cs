@@ -246,10 +246,10 @@ namespace RoR2
             return go;
         });
 
-        public static ItemDisplayRule Rule(string childName, float scale) => new ItemDisplayRule
+        public static ItemDisplayRule Rule(string item, string childName, float scale) => new ItemDisplayRule
         {
             ruleType = ItemDisplayRuleType.ParentedPrefab,
-            followerPrefab = Effect("Display" + childName),
+            followerPrefab = PlayerLoop.AsAsset(() => new GameObject("Display" + item)),
             childName = childName,
             localPos = new Vector3(0.1f, 0.2f, 0f),
             localAngles = Vector3.zero,
@@ -391,7 +391,7 @@ namespace RoR2
             model.itemDisplayRuleSet.keyAssetRuleGroups = rules.Select(r => new ItemDisplayRuleSet.KeyAssetRuleGroup
             {
                 keyAsset = r.item,
-                displayRuleGroup = new DisplayRuleGroup { rules = new[] { Placeholder.Rule(r.childName, 0.2f) } }
+                displayRuleGroup = new DisplayRuleGroup { rules = new[] { Placeholder.Rule(r.item.name, r.childName, 0.2f) } }
             }).ToArray();
         }
     }
