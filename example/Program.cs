@@ -99,6 +99,12 @@ namespace Example
                 }
                 var items = GameHost.player.inventory.All.Select(i => ItemCatalog.GetItemDef(i.item).name + " x" + i.count).ToArray();
                 if (items.Length > 0) Console.WriteLine("  items: " + string.Join(", ", items));
+                var model = body.modelLocator.modelTransform.GetComponent<CharacterModel>();
+                var renderer = (SkinnedMeshRenderer)model.baseRendererInfos[0].renderer;
+                Console.WriteLine($"  mesh: {renderer.sharedMesh.name}, {renderer.sharedMesh.vertexCount} vertices");
+                Console.WriteLine($"  material: {renderer.sharedMaterial.name} colour {renderer.sharedMaterial.color}");
+                Console.WriteLine($"  scale: {model.transform.localScale}");
+                foreach (var display in model.itemDisplays) Console.WriteLine($"  item display {display.instance.name.Replace("(Clone)", "")} on {display.childName} ({display.instance.transform.parent.name})");
                 var rig = CameraRigController.readOnlyInstancesList.FirstOrDefault(r => r.target == body.gameObject);
                 if (rig) Console.WriteLine($"  camera at {rig.currentCameraState.position}");
             }
