@@ -113,6 +113,7 @@ namespace Xenomorph.Tests
             Assert.Equal("XenoClimbState", State(xeno, "Body"));
             Assert.True(xeno.footPosition.y > height + 2f);
             Assert.True(Mathf.Abs(xeno.footPosition.z - 7f) < 1.5f);
+            Assert.True(CameraRigController.readOnlyInstancesList.Single(r => r.target == xeno.gameObject).currentCameraState.position.z < xeno.footPosition.z - 14f);
 
             Aim(Vector3.back);
             Press("skill3");
@@ -154,6 +155,7 @@ namespace Xenomorph.Tests
             Press("skill3");
             PlayerLoop.Run(15.1f);
             Assert.Equal("Idle", State(xeno, "Stealth"));
+            Assert.InRange(xeno.skillLocator.utility.cooldownRemaining, 9.5f, 10f);
         }
 
         [Fact]
