@@ -231,7 +231,13 @@ namespace RoR2
 
     public class TeamComponent : MonoBehaviour
     {
-        public TeamIndex teamIndex = TeamIndex.None;
+        private TeamIndex teamIndexValue = TeamIndex.None;
+        // A body is on the player-body layer on the player's team, else on the enemy-body layer.
+        public TeamIndex teamIndex
+        {
+            get => teamIndexValue;
+            set { teamIndexValue = value; gameObject.layer = (value == TeamIndex.Player ? LayerIndex.playerBody : LayerIndex.enemyBody).intVal; }
+        }
         public static TeamIndex GetObjectTeam(GameObject go)
         {
             var team = go ? go.GetComponent<TeamComponent>() : null;
@@ -417,8 +423,10 @@ namespace RoR2
         public FalloffModel falloffModel = FalloffModel.DefaultBullet;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
-        public LayerMask stopperMask = LayerIndex.world.mask;
+        public LayerMask stopperMask = LayerIndex.world.mask | LayerIndex.entityPrecise.mask;
 
+        // Each bullet hits the enemy hurt boxes within its radius along the ray, nearest first, until
+        // the world or a hurt box on a layer the stopper mask names stops it.
         public void Fire()
         {
             var team = TeamComponent.GetObjectTeam(owner);
@@ -426,30 +434,31 @@ namespace RoR2
             {
                 var spread = UnityEngine.Random.insideUnitSphere * Mathf.Tan(maxSpread * Mathf.Deg2Rad);
                 var ray = new Ray(origin, (aimVector.normalized + spread).normalized);
-                float wall = Physics.Raycast(ray, out var stop, maxDistance, stopperMask) ? stop.distance : maxDistance;
-                HurtBox best = null;
-                float bestDistance = wall;
+                float end = Physics.Raycast(ray, out var stop, maxDistance, stopperMask & ~LayerIndex.entityPrecise.mask) ? stop.distance : maxDistance;
+                var hits = new List<(HurtBox hurtBox, float along)>();
                 foreach (var hurtBox in HurtBox.All)
                 {
                     if (hurtBox.healthComponent.gameObject == owner || !FriendlyFireManager.ShouldDirectHitProceed(hurtBox.healthComponent, team)) continue;
                     var centre = hurtBox.collider ? hurtBox.collider.bounds.center : hurtBox.transform.position;
                     float along = Vector3.Dot(centre - ray.origin, ray.direction);
-                    if (along < 0f || along > bestDistance) continue;
+                    if (along < 0f || along > end) continue;
                     float reach = radius + (hurtBox.collider ? hurtBox.collider.WorldRadius : 0.5f);
                     if ((ray.GetPoint(along) - centre).magnitude > reach) continue;
-                    best = hurtBox;
-                    bestDistance = along;
+                    hits.Add((hurtBox, along));
                 }
-                if (tracerEffectPrefab) EffectManager.SpawnEffect(tracerEffectPrefab, new EffectData { origin = ray.GetPoint(bestDistance), start = origin }, true);
-                if (!best) continue;
-                float falloff = falloffModel == FalloffModel.DefaultBullet ? Mathf.Lerp(1f, 0.5f, Mathf.InverseLerp(25f, 60f, bestDistance)) : 1f;
-                var point = ray.GetPoint(bestDistance);
-                if (hitEffectPrefab) EffectManager.SimpleImpactEffect(hitEffectPrefab, point, -ray.direction, true);
-                best.healthComponent.TakeDamage(new DamageInfo
+                foreach (var (hurtBox, along) in hits.OrderBy(h => h.along))
                 {
-                    attacker = owner, inflictor = weapon, damage = damage * falloff, crit = isCrit, position = point,
-                    force = ray.direction * force, procCoefficient = procCoefficient, damageType = damageType, damageColorIndex = damageColorIndex
-                });
+                    float falloff = falloffModel == FalloffModel.DefaultBullet ? Mathf.Lerp(1f, 0.5f, Mathf.InverseLerp(25f, 60f, along)) : 1f;
+                    var point = ray.GetPoint(along);
+                    if (hitEffectPrefab) EffectManager.SimpleImpactEffect(hitEffectPrefab, point, -ray.direction, true);
+                    hurtBox.healthComponent.TakeDamage(new DamageInfo
+                    {
+                        attacker = owner, inflictor = weapon, damage = damage * falloff, crit = isCrit, position = point,
+                        force = ray.direction * force, procCoefficient = procCoefficient, damageType = damageType, damageColorIndex = damageColorIndex
+                    });
+                    if ((stopperMask & (1 << hurtBox.gameObject.layer)) != 0) { end = along; break; }
+                }
+                if (tracerEffectPrefab) EffectManager.SpawnEffect(tracerEffectPrefab, new EffectData { origin = ray.GetPoint(end), start = origin }, true);
             }
         }
     }

@@ -1,6 +1,7 @@
-// Stand-in for the game's projectiles: firing (ProjectileManager), flight (ProjectileSimple, with
-// gravity when the rigidbody uses it), impact (ProjectileImpactExplosion: a blast and its child
-// projectiles; ProjectileSingleTargetImpact), lingering zones (ProjectileDotZone) and the catalog.
+// Stand-in for the game's projectiles: firing (ProjectileManager), flight (ProjectileSimple sets the
+// rigidbody's velocity, which the physics step moves), impact (ProjectileImpactExplosion: a blast
+// and its child projectiles; ProjectileSingleTargetImpact), lingering zones (ProjectileDotZone) and
+// the catalog.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -68,10 +69,17 @@ namespace RoR2.Projectile
         public TeamIndex teamIndex { get; set; } = TeamIndex.None;
         public static IEnumerable<ProjectileController> Live => Object.FindObjectsOfType<ProjectileController>();
 
-        // An enemy hurt box within radius of the point, if any.
-        internal HurtBox FindEnemy(Vector3 point, float radius) => HurtBox.All.FirstOrDefault(h =>
-            h.healthComponent.gameObject != owner && FriendlyFireManager.ShouldDirectHitProceed(h.healthComponent, teamIndex)
-            && h.Within(point, radius));
+        // The first enemy hurt box within radius of the path from the point along the step, if any,
+        // and the point of the path nearest it.
+        internal HurtBox FindEnemy(Vector3 from, Vector3 step, float radius, out Vector3 point)
+        {
+            Vector3 Near(Vector3 p) => from + step * Mathf.Clamp01(Vector3.Dot(p - from, step) / Mathf.Max(step.sqrMagnitude, 1e-6f));
+            var first = HurtBox.All.Where(h => h.healthComponent.gameObject != owner && FriendlyFireManager.ShouldDirectHitProceed(h.healthComponent, teamIndex))
+                .Select(h => (h, at: h.collider ? Near(h.collider.ClosestPoint(Near(h.collider.bounds.center))) : Near(h.transform.position)))
+                .Where(p => p.h.Within(p.at, radius)).OrderBy(p => (p.at - from).sqrMagnitude).FirstOrDefault();
+            point = first.at;
+            return first.h;
+        }
     }
 
     public class ProjectileDamage : MonoBehaviour
@@ -88,30 +96,30 @@ namespace RoR2.Projectile
         public float desiredForwardSpeed = 20f;
         public float lifetime = 5f;
         private float age;
-        private Vector3 velocity;
         private bool launched;
 
+        // Sets the rigidbody's velocity once; the physics step moves it. Each step checks the path
+        // that step sweeps (gravity, then the velocity): an enemy within reach of it before the world
+        // geometry it meets, else that geometry.
         private void FixedUpdate()
         {
+            var body = GetComponent<Rigidbody>();
             if (!launched)
             {
                 launched = true;
-                velocity = transform.forward * desiredForwardSpeed;
+                body.velocity = transform.forward * desiredForwardSpeed;
             }
-            var body = GetComponent<Rigidbody>();
-            if (body && body.useGravity) velocity += Physics.gravity * Time.fixedDeltaTime;
-            var step = velocity * Time.fixedDeltaTime;
+            var step = (body.useGravity ? body.velocity + Physics.gravity * Time.fixedDeltaTime : body.velocity) * Time.fixedDeltaTime;
             var impact = GetComponent<IProjectileImpactBehavior>();
-            if (Physics.Raycast(transform.position, step.normalized, out var hit, step.magnitude, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            bool world = Physics.Raycast(transform.position, step.normalized, out var hit, step.magnitude, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+            var enemy = GetComponent<ProjectileController>().FindEnemy(transform.position, world ? hit.point - transform.position : step, 0.5f, out var point);
+            if (enemy && impact != null) { impact.OnProjectileImpact(point, enemy); return; }
+            if (world)
             {
                 transform.position = hit.point;
                 if (impact != null) { impact.OnProjectileImpact(hit.point, null); return; }
-                velocity = Vector3.zero;
+                body.velocity = Vector3.zero;
             }
-            else transform.position += step;
-            var controller = GetComponent<ProjectileController>();
-            var enemy = controller ? controller.FindEnemy(transform.position, 0.5f) : null;
-            if (enemy && impact != null) { impact.OnProjectileImpact(transform.position, enemy); return; }
             age += Time.fixedDeltaTime;
             if (age >= lifetime && impact == null) Destroy(gameObject);
         }
