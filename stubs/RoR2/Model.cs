@@ -27,10 +27,8 @@ namespace RoR2
         public bool autoPopulateLightInfos = true;
         public int invisibilityCount;
         public bool isVisible => invisibilityCount <= 0;
-        // The held items' display objects, each with its item and the child it sits on, and the
-        // limbs the held items' masks hide.
+        // The held items' display objects, each with its item and the child it sits on.
         public readonly List<(ItemIndex item, string childName, GameObject instance)> itemDisplays = new List<(ItemIndex, string, GameObject)>();
-        public LimbFlags limbMask { get; private set; }
 
         private void Awake()
         {
@@ -48,13 +46,11 @@ namespace RoR2
         }
 
         // Each held item shows its rules: a copy of the follower prefab on the child the rule names,
-        // at the rule's local position, angles and scale, or its limb mask. An item no longer held
-        // loses its displays.
+        // at the rule's local position, angles and scale. An item no longer held loses its displays.
         private void UpdateItemDisplay()
         {
             var inventory = body.inventory;
             var locator = GetComponent<ChildLocator>();
-            limbMask = LimbFlags.None;
             foreach (var group in itemDisplayRuleSet ? itemDisplayRuleSet.keyAssetRuleGroups : new ItemDisplayRuleSet.KeyAssetRuleGroup[0])
             {
                 var item = group.keyAsset as ItemDef;
@@ -69,8 +65,7 @@ namespace RoR2
                 foreach (var rule in group.displayRuleGroup.rules)
                 {
                     var parent = locator ? locator.FindChild(rule.childName) : null;
-                    if (rule.ruleType == ItemDisplayRuleType.LimbMask) limbMask |= rule.limbMask;
-                    else if (!shown && rule.followerPrefab && parent)
+                    if (rule.ruleType == ItemDisplayRuleType.ParentedPrefab && !shown && rule.followerPrefab && parent)
                     {
                         var instance = Instantiate(rule.followerPrefab, parent);
                         instance.transform.localPosition = rule.localPos;

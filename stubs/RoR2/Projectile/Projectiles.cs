@@ -75,7 +75,7 @@ namespace RoR2.Projectile
         {
             Vector3 Near(Vector3 p) => from + step * Mathf.Clamp01(Vector3.Dot(p - from, step) / Mathf.Max(step.sqrMagnitude, 1e-6f));
             var first = HurtBox.All.Where(h => h.healthComponent.gameObject != owner && FriendlyFireManager.ShouldDirectHitProceed(h.healthComponent, teamIndex))
-                .Select(h => (h, at: h.collider ? Near(h.collider.ClosestPoint(Near(h.collider.bounds.center))) : Near(h.transform.position)))
+                .Select(h => (h, at: Near(h.collider ? h.collider.bounds.center : h.transform.position)))
                 .Where(p => p.h.Within(p.at, radius)).OrderBy(p => (p.at - from).sqrMagnitude).FirstOrDefault();
             point = first.at;
             return first.h;
