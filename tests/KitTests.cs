@@ -77,7 +77,8 @@ namespace Xenomorph.Tests
         public void PounceBlastsOnLandingAndClingsToAWallAhead()
         {
             var xeno = Start("Xenomorph");
-            var beetle = GameHost.SpawnMonster("BeetleBody", new Vector3(0f, 0f, 12f));
+            // Where the leap touches down: the blast comes on landing, not on the way.
+            var beetle = GameHost.SpawnMonster("BeetleBody", new Vector3(0f, 0f, 27f));
             Aim(new Vector3(0f, 0.3f, 1f));
 
             Press("skill3");

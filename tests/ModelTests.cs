@@ -108,7 +108,8 @@ namespace Xenomorph.Tests
         {
             TestHost.Boot();
             var groups = XenoModel.GetComponent<CharacterModel>().itemDisplayRuleSet.keyAssetRuleGroups;
-            ItemDisplayRule Rule(string item) => groups.Single(g => g.keyAsset.name == item).displayRuleGroup.rules[0];
+            ItemDisplayRule[] Rules(string item) => groups.Single(g => g.keyAsset.name == item).displayRuleGroup.rules;
+            ItemDisplayRule Rule(string item) => Rules(item)[0];
 
             // Commando's ring on the Head, scaled by 10.
             Assert.Equal(new Vector3(2f, 2f, 2f), Rule("IceRing").localScale);
@@ -120,6 +121,11 @@ namespace Xenomorph.Tests
             Assert.Equal("Pelvis", Rule("Infusion").childName);
             Assert.Equal("CalfR", Rule("ArmorPlate").childName);
             Assert.Equal(new Vector3(15f, 15f, 15f), Rule("ArmorPlate").localScale);
+            // Each placement lands on its own item, and a key's later placements on its later rules.
+            Assert.Equal(new[] { "FootL", "FootR" }, Rules("FallBoots").Select(r => r.childName));
+            Assert.Equal("Head", Rule("CritGlassesVoid").childName);
+            Assert.Equal(new Vector3(-9.04696f, 1.47087f, -2.31612f), Rules("Tooth")[1].localPos);
+            Assert.Equal(new Vector3(-8.355f, 0.0293f, 3.75803f), Rules("Tooth")[2].localPos);
         }
     }
 }

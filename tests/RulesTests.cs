@@ -106,6 +106,11 @@ namespace Xenomorph.Tests
             Assert.Equal(new Vector3(1f, 1.5f, 0f), mesh.vertices[1]);
             Assert.Equal(0, mesh.boneWeights[1].boneIndex0);
             Assert.Equal(1, mesh.boneWeights[2].boneIndex0);
+
+            // Past 65535 corners the mesh takes 32-bit indices and keeps them all.
+            var large = XenomorphSkins.BuildMesh(string.Concat(Enumerable.Repeat("c 0 1 0 0 0 Hip 1\nc 0 2 0.5 0 0 Head 1\nc -1 1.5 0 0 0 Hand 1\n", 21846)), renderer, "Large");
+            Assert.Equal(65538, large.vertexCount);
+            Assert.Equal(65537, large.triangles.Max());
         }
     }
 }

@@ -108,10 +108,10 @@ namespace Xenomorph
 
         private void LateUpdate()
         {
-            float dt = Time.deltaTime;
-            // deltaTime is 0 while paused, and every rate below divides by dt.
-            if (dt <= 0f) return;
-            dt = Mathf.Min(dt, 1f / 30f); // keep springs sane across hitches and pauses
+            float elapsed = Time.deltaTime;
+            // deltaTime is 0 while paused, and every rate below divides by the real frame time.
+            if (elapsed <= 0f) return;
+            float dt = Mathf.Min(elapsed, 1f / 30f); // keep springs sane across hitches and pauses
 
             var t = transform;
             var position = t.position;
@@ -126,16 +126,16 @@ namespace Xenomorph
                 return;
             }
 
-            var localVelocity = t.InverseTransformDirection(position - lastPosition) / dt;
-            var localAcceleration = (localVelocity - lastLocalVelocity) / dt;
-            float turnRate = Vector3.SignedAngle(lastForward, forward, up) / dt;
+            var localVelocity = t.InverseTransformDirection(position - lastPosition) / elapsed;
+            var localAcceleration = (localVelocity - lastLocalVelocity) / elapsed;
+            float turnRate = Vector3.SignedAngle(lastForward, forward, up) / elapsed;
             lastPosition = position;
             lastForward = forward;
-            lastLocalVelocity = localVelocity;
 
-            // 3600 is 60 m/s squared. History was already updated above, so the next frame
-            // measures from the new position.
+            // 3600 is 60 m/s squared. Position history was already updated above, so the next
+            // frame measures from the new position; the spike's velocity is kept out of history.
             if (localVelocity.sqrMagnitude > 3600f) return; // teleports/knockback spikes inject fake lag
+            lastLocalVelocity = localVelocity;
             // 60 m/s² times 1.1 gives a 66° target, already past armMaxAngle, so the spring
             // saturates.
             localAcceleration = Vector3.ClampMagnitude(localAcceleration, 60f);

@@ -179,10 +179,10 @@ namespace Xenomorph
 
             #region Updated Displays
 
-            // Each call replaces the first rule (or first two rules) of the group stored under
-            // that key. Keys absent from the list are silently ignored, so a misspelled key
-            // changes nothing and reports nothing. Calls run in order, so for a key set more than
-            // once, the last call's values are the ones kept.
+            // Each call replaces the first rule (or first two rules, or the rule at the index it
+            // gives) of the group stored under that key. Keys absent from the list are silently
+            // ignored, so a misspelled key changes nothing and reports nothing. Calls run in
+            // order, so for a rule set more than once, the last call's values are the ones kept.
             UpdateDisplayRule(itemDisplayRuleGroups, "ArmorPlate", new ItemDisplayRule
             {
                 childName = "CalfR",
@@ -489,7 +489,7 @@ namespace Xenomorph
                 localPos = new(11.26983f, -13.34821f, -1.52395f),
                 localAngles = new(0, 0, 0),
                 localScale = new(20, 20, 20)
-            });
+            }, 1);
 
             UpdateDisplayRule(itemDisplayRuleGroups, "EnergizedOnEquipmentUse", new ItemDisplayRule
             {
@@ -571,7 +571,7 @@ namespace Xenomorph
                 localScale = new(100f, 100f, 100f)
             });
 
-            UpdateDisplayRule(itemDisplayRuleGroups, "CritGlassesVoid", new ItemDisplayRule
+            UpdateDisplayRule(itemDisplayRuleGroups, "FallBoots", new ItemDisplayRule
             {
                 childName = "FootL",
                 localPos = new(1.67897f, 3.36333f, 0.74117f),
@@ -767,7 +767,7 @@ namespace Xenomorph
                 localPos = new Vector3(29.79344f, -10.52033f, 8.79571f),
                 localAngles = new Vector3(312.8503f, 82.28745f, 180.8328f),
                 localScale = new Vector3(1f, 1f, 1f)
-            });
+            }, 1);
 
             UpdateDisplayRule(itemDisplayRuleGroups, "IncreasePrimaryDamage", new ItemDisplayRule
             {
@@ -775,7 +775,7 @@ namespace Xenomorph
                 localPos = new Vector3(-1.31974f, -3.00531f, 5.83413f),
                 localAngles = new Vector3(3.21267f, 2.30061f, 4.83341f),
                 localScale = new Vector3(25f, 25f, 25f)
-            });
+            }, 2);
 
             UpdateDisplayRule(itemDisplayRuleGroups, "IncreasePrimaryDamage", new ItemDisplayRule
             {
@@ -783,7 +783,7 @@ namespace Xenomorph
                 localPos = new Vector3(-13.57777f, 12.41608f, -2.41863f),
                 localAngles = new Vector3(341.9489f, 352.0182f, 269.2663f),
                 localScale = new Vector3(30f, 30f, 30f)
-            });
+            }, 3);
 
             UpdateDisplayRule(itemDisplayRuleGroups, "ItemDropChanceOnKill", new ItemDisplayRule
             {
@@ -1123,7 +1123,7 @@ namespace Xenomorph
                 localScale = new(6, 6, -6)
             });
 
-            UpdateDisplayRule(itemDisplayRuleGroups, "Seed", new ItemDisplayRule
+            UpdateDisplayRule(itemDisplayRuleGroups, "ShinyPearl", new ItemDisplayRule
             {
                 childName = "Head",
                 localPos = new(48.9823f, -26.06433f, -9.80885f),
@@ -1314,7 +1314,7 @@ namespace Xenomorph
                 localPos = new(-9.04696f, 1.47087f, -2.31612f),
                 localAngles = new(53.47551f, 35.78521f, 279.7662f),
                 localScale = new(45, 45, 45)
-            });
+            }, 1);
 
             UpdateDisplayRule(itemDisplayRuleGroups, "Tooth", new ItemDisplayRule
             {
@@ -1322,7 +1322,7 @@ namespace Xenomorph
                 localPos = new(-8.355f, 0.0293f, 3.75803f),
                 localAngles = new(76.67743f, 98.39478f, 111.2386f),
                 localScale = new(45, 45, 45)
-            });
+            }, 2);
 
             UpdateDisplayRule(itemDisplayRuleGroups, "TriggerEnemyDebuffs", new ItemDisplayRule
             {
@@ -1332,7 +1332,7 @@ namespace Xenomorph
                 localScale = new(50, 50, 50)
             });
 
-            UpdateDisplayRule(itemDisplayRuleGroups, "ShieldOnly", new ItemDisplayRule
+            UpdateDisplayRule(itemDisplayRuleGroups, "UtilitySkillMagazine", new ItemDisplayRule
             {
                 childName = "FootR",
                 localPos = new(5.59975f, -2.60594f, -0.27833f),
@@ -1371,7 +1371,7 @@ namespace Xenomorph
                 localScale = new(6f, 6f, 6f)
             });
 
-            UpdateDisplayRule(itemDisplayRuleGroups, "WarCryOnMultiKill", new ItemDisplayRule
+            UpdateDisplayRule(itemDisplayRuleGroups, "WardOnLevel", new ItemDisplayRule
             {
                 childName = "Chest",
                 localPos = new(-11.1274f, -15.9089f, 8.07733f),
@@ -1490,7 +1490,7 @@ namespace Xenomorph
                 localScale = new Vector3(9f, 9f, 9f)
             });
 
-            UpdateDisplayRule(itemDisplayRuleGroups, "EliteBead", new ItemDisplayRule
+            UpdateDisplayRule(itemDisplayRuleGroups, "EliteFire", new ItemDisplayRule
             {
                 childName = "Head",
                 localPos = new Vector3(45.24252f, -9.45266f, -0.36604f),
@@ -1673,10 +1673,11 @@ namespace Xenomorph
         /// <summary>
         /// The group is matched by keyAsset.name, then by "Display" + key. The follower prefab, its
         /// address, limbMask and ruleType are carried over from the existing rule, so the literal
-        /// supplies only bone, position, angles and scale. Any failure, such as no matching key or
-        /// an empty rules array, is swallowed and leaves the group as it was.
+        /// supplies only bone, position, angles and scale. The rule written is rules[index], the
+        /// first unless a later one is named. Any failure, such as no matching key or an index past
+        /// the end of the rules array, is swallowed and leaves the group as it was.
         /// </summary>
-        private static void UpdateDisplayRule(List<ItemDisplayRuleSet.KeyAssetRuleGroup> rules, string key, ItemDisplayRule newRule)
+        private static void UpdateDisplayRule(List<ItemDisplayRuleSet.KeyAssetRuleGroup> rules, string key, ItemDisplayRule newRule, int index = 0)
         {
             try
             {
@@ -1684,14 +1685,14 @@ namespace Xenomorph
                 // "Display" + key lookup.
                 DisplayRuleGroup currentDisplay = rules.First(x => x.keyAsset.name == key).displayRuleGroup;
 
-                newRule.followerPrefab = currentDisplay.rules[0].followerPrefab;
-                newRule.followerPrefabAddress = currentDisplay.rules[0].followerPrefabAddress;
-                newRule.limbMask = currentDisplay.rules[0].limbMask;
-                newRule.ruleType = currentDisplay.rules[0].ruleType;
+                newRule.followerPrefab = currentDisplay.rules[index].followerPrefab;
+                newRule.followerPrefabAddress = currentDisplay.rules[index].followerPrefabAddress;
+                newRule.limbMask = currentDisplay.rules[index].limbMask;
+                newRule.ruleType = currentDisplay.rules[index].ruleType;
 
                 // The rules array is shared with the group held in the list, so writing this
                 // element changes the list without storing the group again.
-                currentDisplay.rules[0] = newRule;
+                currentDisplay.rules[index] = newRule;
 
 
             }
@@ -1703,12 +1704,12 @@ namespace Xenomorph
                     // failure here is ignored as well.
                     DisplayRuleGroup currentDisplay = rules.First(x => x.keyAsset.name == "Display" + key).displayRuleGroup;
 
-                    newRule.followerPrefab = currentDisplay.rules[0].followerPrefab;
-                    newRule.followerPrefabAddress = currentDisplay.rules[0].followerPrefabAddress;
-                    newRule.limbMask = currentDisplay.rules[0].limbMask;
-                    newRule.ruleType = currentDisplay.rules[0].ruleType;
+                    newRule.followerPrefab = currentDisplay.rules[index].followerPrefab;
+                    newRule.followerPrefabAddress = currentDisplay.rules[index].followerPrefabAddress;
+                    newRule.limbMask = currentDisplay.rules[index].limbMask;
+                    newRule.ruleType = currentDisplay.rules[index].ruleType;
 
-                    currentDisplay.rules[0] = newRule;
+                    currentDisplay.rules[index] = newRule;
 
                 }
                 catch (Exception e)

@@ -277,6 +277,9 @@ namespace Xenomorph
             }
 
             var mesh = new Mesh { name = "meshXeno" + (name ?? "Extinction") };
+            // 16-bit indices stop at 65535, so a larger mesh needs 32-bit ones before its vertices
+            // are set.
+            if (vertices.Length > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             // Vertices are set before triangles because Unity rejects triangle indices past the
             // current vertex count.
             mesh.vertices = vertices;

@@ -270,7 +270,7 @@ namespace RoR2
 
         public static readonly string[] SmallMonsters = { "VerminBody", "FlyingVerminBody", "WispBody", "JellyfishBody", "GupBody" };
 
-        public static readonly string[] Items = { "ArmorPlate", "Bear", "BearVoid", "KnockBackHitEnemies", "IceRing", "FireRing", "Thorns", "Infusion", "Behemoth", "Hoof", "Syringe" };
+        public static readonly string[] Items = { "ArmorPlate", "Bear", "BearVoid", "KnockBackHitEnemies", "IceRing", "FireRing", "Thorns", "Infusion", "Behemoth", "Hoof", "Syringe", "FallBoots", "CritGlassesVoid", "Tooth" };
 
         public static ContentPack Build()
         {
@@ -284,10 +284,10 @@ namespace RoR2
             commandoParams.data.idealLocalCameraPos = new BlendableVector3(new Vector3(0f, 0f, -10f));
             commando.GetComponent<CameraTargetParams>().cameraParams = commandoParams;
             SetRules(commando, (Item("ArmorPlate"), "ThighR"), (Item("Bear"), "Chest"), (Item("IceRing"), "Head"), (Item("Thorns"), "Chest"),
-                (Item("FireRing"), "Base"), (Item("Behemoth"), ""), (Item("Hoof"), "CalfL"));
+                (Item("FireRing"), "Base"), (Item("Behemoth"), ""), (Item("Hoof"), "CalfL"), (Item("FallBoots"), "CalfL,CalfR"), (Item("CritGlassesVoid"), "Head,Head"));
             var merc = Placeholder.Body("MercBody", 1.8f, (model, body) => HumanModel(model, body));
             SetRules(merc, (Item("Thorns"), "Chest"), (Item("FireRing"), "Head"), (Item("Infusion"), "Pelvis"), (Item("KnockBackHitEnemies"), "Head"),
-                (Item("BearVoid"), "Chest"), (Item("Syringe"), "Chest"));
+                (Item("BearVoid"), "Chest"), (Item("Syringe"), "Chest"), (Item("Tooth"), "Chest,Chest,Chest,Chest"));
 
             var bodies = new List<GameObject> { commando, merc };
             bodies.AddRange(MonsterBodies.Select(n => Placeholder.Body(n, 1.8f)));
@@ -385,13 +385,14 @@ namespace RoR2
             Placeholder.HurtBox(model, body, new Vector3(0f, 0.9f, 0f), 0.5f, 1.8f);
         }
 
+        // A group has one rule for each comma-separated child name.
         private static void SetRules(GameObject body, params (ItemDef item, string childName)[] rules)
         {
             var model = body.GetComponent<ModelLocator>().modelTransform.GetComponent<CharacterModel>();
             model.itemDisplayRuleSet.keyAssetRuleGroups = rules.Select(r => new ItemDisplayRuleSet.KeyAssetRuleGroup
             {
                 keyAsset = r.item,
-                displayRuleGroup = new DisplayRuleGroup { rules = new[] { Placeholder.Rule(r.item.name, r.childName, 0.2f) } }
+                displayRuleGroup = new DisplayRuleGroup { rules = r.childName.Split(',').Select(c => Placeholder.Rule(r.item.name, c, 0.2f)).ToArray() }
             }).ToArray();
         }
     }

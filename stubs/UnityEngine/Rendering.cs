@@ -22,11 +22,26 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private Vector3[] verticesValue = new Vector3[0];
-        public Vector3[] vertices { get => (Vector3[])verticesValue.Clone(); set => verticesValue = (Vector3[])value.Clone(); }
+        public Vector3[] vertices
+        {
+            get => (Vector3[])verticesValue.Clone();
+            set
+            {
+                // As the engine does: 16-bit indices can't reach past 65535, so more is refused.
+                if (value.Length > 65535 && indexFormat == Rendering.IndexFormat.UInt16) { Debug.LogError("Mesh.vertices is too large. A mesh may not have more than 65535 vertices."); return; }
+                verticesValue = (Vector3[])value.Clone();
+            }
+        }
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector4[] tangents { get; set; } = new Vector4[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public int[] triangles { get; set; } = new int[0];
+        private int[] trianglesValue = new int[0];
+        public int[] triangles
+        {
+            get => trianglesValue;
+            // Indices past the vertices are refused, as the engine does.
+            set { if (value.Any(i => i >= verticesValue.Length)) Debug.LogError("Mesh.triangles: some indices are referencing out of bounds vertices."); else trianglesValue = value; }
+        }
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public Bounds bounds { get; set; }

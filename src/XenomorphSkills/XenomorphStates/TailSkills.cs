@@ -270,7 +270,7 @@ namespace XenomorphSkills.XenomorphStates
                     // Half damage with ambush, force 50, speed overridden to 35.
                     ProjectileManager.instance.FireProjectile(acidPrefab, origin,
                         Util.QuaternionSafeLookRotation(shot), base.gameObject,
-                        damageStat * 0.5f * ambush, 50.0f, RollCrit(), DamageColorIndex.CritHeal, null, 35f);
+                        damageStat * 0.5f * ambush, 50.0f, RollCrit(), DamageColorIndex.WeakPoint, null, 35f);
                 }
             }
         }

@@ -119,7 +119,7 @@ namespace XenomorphSkills.XenomorphStates
             if (!detonateNextFrame && capsule)
             {
                 Vector3 headCentre = transform.position + transform.up * capsule.height;
-                float headRadius = capsule.height * 2f;
+                float headRadius = capsule.radius * 2f;
                 if (Physics.CheckSphere(headCentre, headRadius, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                     || Physics.CheckSphere(headCentre, headRadius, LayerIndex.enemyBody.mask, QueryTriggerInteraction.Ignore))
                 {
