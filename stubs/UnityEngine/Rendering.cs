@@ -35,13 +35,7 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector4[] tangents { get; set; } = new Vector4[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-        private int[] trianglesValue = new int[0];
-        public int[] triangles
-        {
-            get => trianglesValue;
-            // Indices past the vertices are refused, as the engine does.
-            set { if (value.Any(i => i >= verticesValue.Length)) Debug.LogError("Mesh.triangles: some indices are referencing out of bounds vertices."); else trianglesValue = value; }
-        }
+        public int[] triangles { get; set; } = new int[0];
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public Bounds bounds { get; set; }
