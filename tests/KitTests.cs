@@ -87,6 +87,16 @@ namespace Xenomorph.Tests
             Assert.Equal(5f * xeno.damage, Lost(beetle), 2);
             Assert.Equal("XenoBaseState", State(xeno, "Body"));
 
+            // A level aim is back on the ground before the minimum: that landing still sets it off.
+            xeno = Start("Xenomorph");
+            beetle = GameHost.SpawnMonster("BeetleBody", new Vector3(1f, 0f, 17f));
+            Aim(new Vector3(0f, -1f, 1f));
+            Press("skill3");
+            PlayerLoop.Run(1f);
+
+            Assert.Equal(5f * xeno.damage, Lost(beetle), 2);
+            Assert.Equal("XenoBaseState", State(xeno, "Body"));
+
             xeno = Start("Xenomorph");
             GameHost.AddWall(new Vector3(0f, 3f, 8f), new Vector3(10f, 6f, 1f));
             Aim(new Vector3(0f, 0.3f, 1f));

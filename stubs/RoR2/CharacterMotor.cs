@@ -97,7 +97,12 @@ namespace RoR2
             if (feet < ground)
             {
                 transform.position += Vector3.up * (ground - feet);
-                if (velocity.y < 0f) velocity.y = 0f;
+                // Coming down onto the ground or a box top is a movement hit too.
+                if (velocity.y < 0f)
+                {
+                    velocity.y = 0f;
+                    hit = true;
+                }
             }
             motor.GroundingStatus.IsStableOnGround = grounded;
             motor.GroundingStatus.FoundAnyGround = grounded;
