@@ -11,7 +11,6 @@ using RoR2.Projectile;
 using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.ResourceManagement.AsyncOperations;
 using EntityStates;
 using UnityEngine.Networking;
 using RoR2.ContentManagement;
@@ -268,8 +267,8 @@ namespace Xenomorph {
             adrenaline = New("XenoAdrenaline", typeof(AdrenalineState), "Tail", a.adrenalineIcon ? a.adrenalineIcon : a.pounce.icon, 8f, InterruptPriority.Any);
             adrenaline.cancelSprintingOnActivation = false;
             Text(adrenaline, "ADRENALINE", "Scurry", $"For 4s, move <style=cIsUtility>{Pct(0.6f)} faster</style> and jump <style=cIsUtility>{Pct(0.5f)} higher</style>.");
-            var evolve = a.evolveIcon ? a.evolveIcon : LifeCycleIcons.Evolve();
-            EvolveSkill = New("XenoEvolve", typeof(LifeCycleEvolveState), "Body", evolve ? evolve : a.headbite.icon, 1f, InterruptPriority.PrioritySkill);
+            var evolveIcon = a.evolveIcon ? a.evolveIcon : LifeCycleIcons.Evolve();
+            EvolveSkill = New("XenoEvolve", typeof(LifeCycleEvolveState), "Body", evolveIcon ? evolveIcon : a.headbite.icon, 1f, InterruptPriority.PrioritySkill);
             EvolveSkill.mustKeyPress = true;
             Text(EvolveSkill, "EVOLVE", "Evolve", $"<style=cIsHealing>Molt</style> into your next form, keeping your items and healing fully.");
             facehug = New("XenoFacehug", typeof(FacehugState), "Body", a.pounce.icon, 2f, InterruptPriority.PrioritySkill);
@@ -427,20 +426,20 @@ namespace Xenomorph {
             var character = body.GetComponent<CharacterBody>();
             // The aim origin is scaled about the body origin, not about the feet.
             if (character.aimOriginTransform) character.aimOriginTransform.localPosition *= scale;
-            var aim = body.GetComponent<CameraTargetParams>();
-            if (aim) {
+            var cameraTarget = body.GetComponent<CameraTargetParams>();
+            if (cameraTarget) {
                 // The pivot is scaled about the feet. Example: pivot 0.6, feet -0.9 and scale 1.65
                 // give -0.9 + 1.5 × 1.65 = 1.575.
-                if (aim.cameraPivotTransform) { Vector3 pivot = aim.cameraPivotTransform.localPosition; aim.cameraPivotTransform.localPosition = new Vector3(pivot.x, feet + (pivot.y - feet) * scale, pivot.z); }
-                if (aim.cameraParams) {
+                if (cameraTarget.cameraPivotTransform) { Vector3 pivot = cameraTarget.cameraPivotTransform.localPosition; cameraTarget.cameraPivotTransform.localPosition = new Vector3(pivot.x, feet + (pivot.y - feet) * scale, pivot.z); }
+                if (cameraTarget.cameraParams) {
                     // pull the camera back with the size, on a copy so the shared asset stays untouched
-                    var grown = UnityEngine.Object.Instantiate(aim.cameraParams);
+                    var grown = UnityEngine.Object.Instantiate(cameraTarget.cameraParams);
                     var data = grown.data;
                     // The camera moves back by 80% of the growth: the Queen's 1.65 gives a factor
                     // of 1.52.
                     data.idealLocalCameraPos.value *= Mathf.Lerp(1f, scale, 0.8f);
                     grown.data = data;
-                    aim.cameraParams = grown;
+                    cameraTarget.cameraParams = grown;
                 }
             }
         }
@@ -506,19 +505,19 @@ namespace Xenomorph {
                 Resize(body, 0.45f);
                 return null;
             }
-            var slots = body.GetComponent<ModelLocator>();
-            Transform hulls = slots.modelTransform;
+            var modelLocator = body.GetComponent<ModelLocator>();
+            Transform oldModel = modelLocator.modelTransform;
             // The material is taken from the old model before that model is destroyed below.
-            Material material = XenomorphSkins.TexturedMaterial(hulls.GetComponent<CharacterModel>().baseRendererInfos[0].defaultMaterial, f.diffuse, Color.white, "mat" + f.name);
+            Material material = XenomorphSkins.TexturedMaterial(oldModel.GetComponent<CharacterModel>().baseRendererInfos[0].defaultMaterial, f.diffuse, Color.white, "mat" + f.name);
             XenoRigBuilder.Rig rig = XenoRigBuilder.Build(f.rig.text, material, f.name);
             Transform model = rig.root.transform;
             // false keeps the rig's local pose under the base transform instead of its world pose.
-            model.SetParent(slots.modelBaseTransform, false);
+            model.SetParent(modelLocator.modelBaseTransform, false);
             var characterDirection = body.GetComponent<CharacterDirection>();
             if (characterDirection) characterDirection.modelAnimator = null; // the rig carries no animator
             // The old model is destroyed right away so nothing later in setup finds its parts.
-            UnityEngine.Object.DestroyImmediate(hulls.gameObject);
-            slots.modelTransform = model;
+            UnityEngine.Object.DestroyImmediate(oldModel.gameObject);
+            modelLocator.modelTransform = model;
 
             var character = body.GetComponent<CharacterBody>();
             AddCharacterModel(model.gameObject, rig, material, character);
@@ -557,7 +556,7 @@ namespace Xenomorph {
 
             // Collider, aim and camera set as absolutes from the form's feet
             var motor = body.GetComponent<KinematicCharacterMotor>();
-            float feet = slots.modelBaseTransform.localPosition.y;
+            float feet = modelLocator.modelBaseTransform.localPosition.y;
             // Unlike Resize, these are absolute values, not multiples. A field that can't be found
             // is skipped.
             typeof(KinematicCharacterMotor).GetField("CapsuleRadius", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(motor, f.radius);
@@ -567,15 +566,15 @@ namespace Xenomorph {
             if (col) { col.radius = f.radius; col.height = f.height; col.center = new Vector3(0, feet + f.height * 0.5f, 0); }
             // Example: with the feet at -0.9, the chestburster aims from -0.45.
             if (character.aimOriginTransform) character.aimOriginTransform.localPosition = new Vector3(0, feet + f.aimHeight, 0);
-            var aim = body.GetComponent<CameraTargetParams>();
-            if (aim && aim.cameraPivotTransform) aim.cameraPivotTransform.localPosition = new Vector3(0, feet + f.pivotHeight, 0);
-            if (aim && aim.cameraParams) {
-                var grown = UnityEngine.Object.Instantiate(aim.cameraParams);
-                var data = grown.data;
+            var cameraTarget = body.GetComponent<CameraTargetParams>();
+            if (cameraTarget && cameraTarget.cameraPivotTransform) cameraTarget.cameraPivotTransform.localPosition = new Vector3(0, feet + f.pivotHeight, 0);
+            if (cameraTarget && cameraTarget.cameraParams) {
+                var scaled = UnityEngine.Object.Instantiate(cameraTarget.cameraParams);
+                var data = scaled.data;
                 // The ideal camera position is scaled directly: 0.6 brings the camera 40% closer.
                 data.idealLocalCameraPos.value *= f.cameraScale;
-                grown.data = data;
-                aim.cameraParams = grown;
+                scaled.data = data;
+                cameraTarget.cameraParams = scaled;
             }
 
             // Drop the footstep handler left over from the old model
@@ -593,9 +592,9 @@ namespace Xenomorph {
             display.root.transform.SetParent(shell.transform, false);
             display.root.transform.localScale = Vector3.one * f.displayScale;
             // The clone is kept as a prefab. The scene shell it was made from is destroyed.
-            GameObject ghost = PrefabAPI.InstantiateClone(shell, f.name + "Display", false);
+            GameObject displayPrefab = PrefabAPI.InstantiateClone(shell, f.name + "Display", false);
             UnityEngine.Object.Destroy(shell);
-            return ghost;
+            return displayPrefab;
         }
 
         // A CharacterModel root with the rig's one material on it, an empty item display rule set and a skin controller.
@@ -932,7 +931,7 @@ namespace Xenomorph {
         private static T Load<T>(string key) where T : UnityEngine.Object {
             // Blocks until the asset loads. A failure is logged and returns null, so any host
             // asset below may be null.
-            try { AsyncOperationHandle<T> h = Addressables.LoadAssetAsync<T>(key); return h.WaitForCompletion(); }
+            try { return Addressables.LoadAssetAsync<T>(key).WaitForCompletion(); }
             catch (Exception e) { XenomorphMain.LogWarning($"Life Cycle: couldn't load {key}: {e.Message}"); return null; }
         }
         // A vanilla skill's icon, or the fallback.
@@ -975,8 +974,8 @@ namespace Xenomorph {
             if (croco) {
                 // the spit carries Xeno acid instead of its own damage type
                 acidSpit = PrefabAPI.InstantiateClone(croco, "XenoHostAcidSpit", true);
-                var spat = acidSpit.GetComponent<ProjectileDamage>();
-                if (spat) { spat.damageType = DamageType.Generic; DamageAPI.AddModdedDamageType(ref spat.damageType, XenomorphDamageTypes.AcidBlood); }
+                var spitDamage = acidSpit.GetComponent<ProjectileDamage>();
+                if (spitDamage) { spitDamage.damageType = DamageType.Generic; DamageAPI.AddModdedDamageType(ref spitDamage.damageType, XenomorphDamageTypes.AcidBlood); }
                 pool.Add(acidSpit);
             }
             GameObject tarSpit = null;
@@ -1008,11 +1007,11 @@ namespace Xenomorph {
                 if (splash && splash.childrenProjectilePrefab) {
                     var zone = PrefabAPI.InstantiateClone(splash.childrenProjectilePrefab, "XenoHostHealingSporeZone", true);
                     zone.transform.localScale *= 1.4f;
-                    var zoneDot = zone.GetComponent<ProjectileDamage>();
-                    if (zoneDot) DamageAPI.AddModdedDamageType(ref zoneDot.damageType, XenomorphDamageTypes.AcidBlood);
-                    var zoneProjectile = zone.GetComponent<ProjectileDotZone>();
+                    var zoneDamage = zone.GetComponent<ProjectileDamage>();
+                    if (zoneDamage) DamageAPI.AddModdedDamageType(ref zoneDamage.damageType, XenomorphDamageTypes.AcidBlood);
+                    var dotZone = zone.GetComponent<ProjectileDotZone>();
                     // The zone lasts at least 6s, even if the source zone is shorter.
-                    if (zoneProjectile) zoneProjectile.lifetime = Mathf.Max(zoneProjectile.lifetime, 6f);
+                    if (dotZone) dotZone.lifetime = Mathf.Max(dotZone.lifetime, 6f);
                     var healing = zone.AddComponent<HealingWard>();
                     healing.radius = 6f;
                     healing.interval = 0.5f;
@@ -1145,8 +1144,8 @@ namespace Xenomorph {
         private static GameObject BigAcid(List<GameObject> projectiles) {
             // This needs the Xeno acid prefab already built. Without it, there is no Mushrum acid
             // and AcidPrefabFor returns the fallback.
-            GameObject spat = XenomorphContent.AcidBloodPrefab;
-            var explosion = spat ? spat.GetComponent<ProjectileImpactExplosion>() : null;
+            GameObject acidBlood = XenomorphContent.AcidBloodPrefab;
+            var explosion = acidBlood ? acidBlood.GetComponent<ProjectileImpactExplosion>() : null;
             if (!explosion || !explosion.childrenProjectilePrefab) return null;
             var zone = PrefabAPI.InstantiateClone(explosion.childrenProjectilePrefab, "XenoHostMushrumAcidPool", true);
             // The zone and its ghost are both scaled by 1.6, so the visible pool matches the
@@ -1160,7 +1159,7 @@ namespace Xenomorph {
                 ghost.transform.localScale *= 1.6f;
                 zoneController.ghostPrefab = ghost;
             }
-            var spit = PrefabAPI.InstantiateClone(spat, "XenoHostMushrumAcid", true);
+            var spit = PrefabAPI.InstantiateClone(acidBlood, "XenoHostMushrumAcid", true);
             // The cloned spit now spawns the bigger pool.
             spit.GetComponent<ProjectileImpactExplosion>().childrenProjectilePrefab = zone;
             projectiles.Add(zone);
@@ -1286,8 +1285,8 @@ namespace Xenomorph {
             // The cache groups forms as Warrior-and-up versus the rest, with the Facehugger among
             // the rest. A look that varies by form is only cached correctly if it varies along
             // that split.
-            bool hosted = form >= Form.Warrior && form != Form.Facehugger;
-            var key = (source, host, hosted);
+            bool grown = form >= Form.Warrior && form != Form.Facehugger;
+            var key = (source, host, grown);
             // A cached material that has since been destroyed fails the check and is rebuilt.
             if (tinted.TryGetValue(key, out Material cached) && cached) return cached;
             var m = new Material(source);
@@ -1310,14 +1309,14 @@ namespace Xenomorph {
         public static void ApplyHostLook(CharacterBody body, Transform model, Host host, Form form) {
             if (!model || host == Host.None) return;
             Look look = LookFor(host, form);
-            var renderer = model.GetComponent<CharacterModel>();
-            if (renderer && renderer.baseRendererInfos != null) for (int i = 0; i < renderer.baseRendererInfos.Length; i++) {
-                var info = renderer.baseRendererInfos[i];
+            var characterModel = model.GetComponent<CharacterModel>();
+            if (characterModel && characterModel.baseRendererInfos != null) for (int i = 0; i < characterModel.baseRendererInfos.Length; i++) {
+                var info = characterModel.baseRendererInfos[i];
                 if (!info.defaultMaterial) continue;
                 info.defaultMaterial = Tint(info.defaultMaterial, host, form, look);
                 // The changed copy is written back, and the renderer gets the material now instead
                 // of waiting for a refresh.
-                renderer.baseRendererInfos[i] = info;
+                characterModel.baseRendererInfos[i] = info;
                 if (info.renderer) info.renderer.sharedMaterial = info.defaultMaterial;
             }
             // Multiplies the current scale, so it compounds if applied twice to the same model.
@@ -1341,7 +1340,7 @@ namespace Xenomorph {
 
         private static void AddDrool(Transform head, Form form) {
             // the acid impact effect's particle material
-            ParticleSystemRenderer spore = XenomorphContent.AcidImpactEffect ?
+            ParticleSystemRenderer acidRenderer = XenomorphContent.AcidImpactEffect ?
                 XenomorphContent.AcidImpactEffect.GetComponentInChildren<ParticleSystemRenderer>(true) : null;
             var drool = new GameObject("XenoHostDrool");
             drool.transform.SetParent(head, false);
@@ -1365,7 +1364,7 @@ namespace Xenomorph {
             shape.shapeType = ParticleSystemShapeType.Sphere;
             shape.radius = scale;
             var r = drool.GetComponent<ParticleSystemRenderer>();
-            if (r && spore && spore.sharedMaterial) r.sharedMaterial = spore.sharedMaterial;
+            if (r && acidRenderer && acidRenderer.sharedMaterial) r.sharedMaterial = acidRenderer.sharedMaterial;
             ps.Play();
         }
 
@@ -1493,16 +1492,16 @@ namespace Xenomorph {
         // Gives a rig model the Xeno's item display rules: for each of the Xeno model's childLocator
         // entries, an anchor on the matching rig bone, oriented and scaled like the Xeno's.
         private static void AddItemDisplayAnchors(GameObject model, XenoRigBuilder.Rig rig, GameObject xenoBody, Func<string, string> boneFor) {
-            Transform hulls = xenoBody ? xenoBody.GetComponent<ModelLocator>()?.modelTransform : null;
-            var source = hulls ? hulls.GetComponent<ChildLocator>() : null;
-            var sourceModel = hulls ? hulls.GetComponent<CharacterModel>() : null;
+            Transform xenoModel = xenoBody ? xenoBody.GetComponent<ModelLocator>()?.modelTransform : null;
+            var source = xenoModel ? xenoModel.GetComponent<ChildLocator>() : null;
+            var sourceModel = xenoModel ? xenoModel.GetComponent<CharacterModel>() : null;
             var ownModel = model.GetComponent<CharacterModel>();
             if (!source || !sourceModel || !ownModel || transformPairsField == null) {
                 XenomorphMain.LogWarning($"Life Cycle: {model.name} gets no item displays (Xeno model or child locator missing).");
                 return;
             }
-            var xenoMesh = hulls.GetComponentInChildren<SkinnedMeshRenderer>(true);
-            float xenoSpan = Extent(hulls, xenoMesh ? xenoMesh.bones : null);
+            var xenoMesh = xenoModel.GetComponentInChildren<SkinnedMeshRenderer>(true);
+            float xenoSpan = Extent(xenoModel, xenoMesh ? xenoMesh.bones : null);
             float ownSpan = Extent(model.transform, rig.bones.Values);
             // A zero span on either side leaves the model with no anchors and its own empty rule
             // set.
@@ -1513,8 +1512,8 @@ namespace Xenomorph {
             if (!locator) locator = model.AddComponent<ChildLocator>();
             var pairs = new List<ChildLocator.NameTransformPair>((transformPairsField.GetValue(locator) as ChildLocator.NameTransformPair[]) ?? Array.Empty<ChildLocator.NameTransformPair>());
             var mainPairs = (transformPairsField.GetValue(source) as ChildLocator.NameTransformPair[]) ?? Array.Empty<ChildLocator.NameTransformPair>();
-            Quaternion inverseRoot = Quaternion.Inverse(hulls.rotation);
-            float xenoAverage = AverageScale(hulls);
+            Quaternion inverseRoot = Quaternion.Inverse(xenoModel.rotation);
+            float xenoAverage = AverageScale(xenoModel);
             float ownAverage = AverageScale(model.transform);
             int anchors = 0;
             foreach (var pair in mainPairs) {
@@ -1548,15 +1547,15 @@ namespace Xenomorph {
         private static float Extent(Transform root, IEnumerable<Transform> bones) {
             if (bones == null) return 0f;
             Bounds range = default;
-            // "first" is true once one bone has been seen. With no usable bones, the extent is 0.
-            bool first = false;
+            // "seen" is true once one bone has been seen. With no usable bones, the extent is 0.
+            bool seen = false;
             foreach (var bone in bones) {
                 if (!bone) continue;
                 Vector3 local = root.InverseTransformPoint(bone.position);
-                if (!first) { range = new Bounds(local, Vector3.zero); first = true; }
+                if (!seen) { range = new Bounds(local, Vector3.zero); seen = true; }
                 else range.Encapsulate(local);
             }
-            return first ? range.size.magnitude : 0f;
+            return seen ? range.size.magnitude : 0f;
         }
 
         private static float AverageScale(Transform t) {
