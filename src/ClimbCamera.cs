@@ -27,14 +27,14 @@ public class ClimbCamera : MonoBehaviour, ICameraStateProvider
 
     public void LeaveWall()
     {
-        foreach (CameraRigController item in CameraRigController.readOnlyInstancesList)
+        foreach (CameraRigController rig in CameraRigController.readOnlyInstancesList)
         {
-            if (item.target == gameObject)
+            if (rig.target == gameObject)
             {
                 // Set this provider instantly, then clear it over cameraLerpTime, so the rig
                 // blends back from this view.
-                item.SetOverrideCam(this, 0f);
-                item.SetOverrideCam(null, cameraLerpTime);
+                rig.SetOverrideCam(this, 0f);
+                rig.SetOverrideCam(null, cameraLerpTime);
             }
         }
 

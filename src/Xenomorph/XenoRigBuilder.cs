@@ -81,31 +81,30 @@ namespace Xenomorph
             // Every bone exists before any is parented, so a parent may be listed after its child.
             foreach (string nm in order)
             {
-                var go = new GameObject(nm).transform;
-                rig.bones[nm] = go;
+                rig.bones[nm] = new GameObject(nm).transform;
             }
 
-            Transform head = null;
+            Transform rootBone = null;
             foreach (string nm in order)
             {
                 Transform bone = rig.bones[nm];
                 string p = par[nm];
-                Transform parentGo;
+                Transform parent;
                 // A parent of "-" or an unknown name hangs the bone off the armature.
-                if (!(p != "-" && rig.bones.TryGetValue(p, out parentGo)))
+                if (!(p != "-" && rig.bones.TryGetValue(p, out parent)))
                 {
-                    parentGo = armature;
+                    parent = armature;
                 }
 
-                bone.SetParent(parentGo, false);
+                bone.SetParent(parent, false);
                 // Bones carry no rest rotation, so the model-space offset is the local position: a
                 // parent at (0,1,0) and a child at (0,1.5,0.2) give (0,0.5,0.2). pos[p] is read
                 // only when p was found.
-                bone.localPosition = pos[nm] - (parentGo == armature ? Vector3.zero : pos[p]);
+                bone.localPosition = pos[nm] - (parent == armature ? Vector3.zero : pos[p]);
 
-                if (parentGo == armature && head == null)
+                if (parent == armature && rootBone == null)
                 {
-                    head = bone;   // first root bone
+                    rootBone = bone;   // first root bone
                 }
             }
 
@@ -187,7 +186,7 @@ namespace Xenomorph
             var smr = child.AddComponent<SkinnedMeshRenderer>();
             smr.sharedMesh = mesh;
             smr.bones = boneList;
-            smr.rootBone = head;
+            smr.rootBone = rootBone;
             smr.sharedMaterial = material;
             // Culling then relies on the localBounds set below.
             smr.updateWhenOffscreen = false;
@@ -196,7 +195,7 @@ namespace Xenomorph
             // recentre them on the root bone and pad them by half the mesh's size.
             Bounds local = mesh.bounds;
             local.Expand(local.size.magnitude * 0.5f);
-            smr.localBounds = head ? new Bounds(local.center - head.localPosition, local.size) : local;
+            smr.localBounds = rootBone ? new Bounds(local.center - rootBone.localPosition, local.size) : local;
 
             rig.renderer = smr;
             // These are the unpadded mesh bounds in bind space, unlike the renderer's.

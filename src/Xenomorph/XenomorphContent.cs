@@ -245,8 +245,8 @@ namespace Xenomorph
 
         private static SkinDef Skin(GameObject body, string name)
         {
-            var skins = body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>();
-            return skins ? System.Array.Find(skins.skins, skin => skin && skin.name == name) : null;
+            var skinController = body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>();
+            return skinController ? System.Array.Find(skinController.skins, skin => skin && skin.name == name) : null;
         }
 
         private static void AddLanguage()

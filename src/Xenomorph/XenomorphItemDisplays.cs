@@ -353,15 +353,13 @@ namespace Xenomorph
                 localScale = new(1, 1, 1)
             });
 
-            ItemDisplayRule cLRule = new()
+            UpdateDisplayRule(itemDisplayRuleGroups, "ChainLightning", new ItemDisplayRule
             {
                 childName = "TopSpine",
                 localPos = new(8.60223f, 14.28172f, -0.13325f),
                 localAngles = new(273.4753f, 141.393f, 122.1704f),
                 localScale = new(20, 20, 20)
-            };
-
-            UpdateDisplayRule(itemDisplayRuleGroups, "ChainLightning", cLRule);
+            });
 
             UpdateDisplayRule(itemDisplayRuleGroups, "ChainLightningVoid", new ItemDisplayRule
             {
@@ -1677,13 +1675,13 @@ namespace Xenomorph
         /// first unless a later one is named. Any failure, such as no matching key or an index past
         /// the end of the rules array, is swallowed and leaves the group as it was.
         /// </summary>
-        private static void UpdateDisplayRule(List<ItemDisplayRuleSet.KeyAssetRuleGroup> rules, string key, ItemDisplayRule newRule, int index = 0)
+        private static void UpdateDisplayRule(List<ItemDisplayRuleSet.KeyAssetRuleGroup> ruleGroups, string key, ItemDisplayRule newRule, int index = 0)
         {
             try
             {
                 // First throws when no group carries this name, which sends control to the
                 // "Display" + key lookup.
-                DisplayRuleGroup currentDisplay = rules.First(x => x.keyAsset.name == key).displayRuleGroup;
+                DisplayRuleGroup currentDisplay = ruleGroups.First(x => x.keyAsset.name == key).displayRuleGroup;
 
                 newRule.followerPrefab = currentDisplay.rules[index].followerPrefab;
                 newRule.followerPrefabAddress = currentDisplay.rules[index].followerPrefabAddress;
@@ -1702,7 +1700,7 @@ namespace Xenomorph
                 {
                     // This fallback serves keys whose asset name carries a "Display" prefix. A
                     // failure here is ignored as well.
-                    DisplayRuleGroup currentDisplay = rules.First(x => x.keyAsset.name == "Display" + key).displayRuleGroup;
+                    DisplayRuleGroup currentDisplay = ruleGroups.First(x => x.keyAsset.name == "Display" + key).displayRuleGroup;
 
                     newRule.followerPrefab = currentDisplay.rules[index].followerPrefab;
                     newRule.followerPrefabAddress = currentDisplay.rules[index].followerPrefabAddress;
@@ -1723,11 +1721,11 @@ namespace Xenomorph
         /// This works like the single-rule overload, but for rules[0] and rules[1]. Any rules after
         /// the second keep their borrowed placement.
         /// </summary>
-        private static void UpdateDisplayRule(List<ItemDisplayRuleSet.KeyAssetRuleGroup> rules, string key, ItemDisplayRule newRule, ItemDisplayRule newRule2)
+        private static void UpdateDisplayRule(List<ItemDisplayRuleSet.KeyAssetRuleGroup> ruleGroups, string key, ItemDisplayRule newRule, ItemDisplayRule newRule2)
         {
             try
             {
-                DisplayRuleGroup currentDisplay = rules.First(x => x.keyAsset.name == key).displayRuleGroup;
+                DisplayRuleGroup currentDisplay = ruleGroups.First(x => x.keyAsset.name == key).displayRuleGroup;
 
                 newRule.followerPrefab = currentDisplay.rules[0].followerPrefab;
                 newRule.followerPrefabAddress = currentDisplay.rules[0].followerPrefabAddress;
@@ -1750,7 +1748,7 @@ namespace Xenomorph
             {
                 try
                 {
-                    DisplayRuleGroup currentDisplay = rules.First(x => x.keyAsset.name == "Display" + key).displayRuleGroup;
+                    DisplayRuleGroup currentDisplay = ruleGroups.First(x => x.keyAsset.name == "Display" + key).displayRuleGroup;
 
                     newRule.followerPrefab = currentDisplay.rules[0].followerPrefab;
                     newRule.followerPrefabAddress = currentDisplay.rules[0].followerPrefabAddress;
@@ -1777,11 +1775,11 @@ namespace Xenomorph
         /// This moves the first rule to another bone and leaves its position, angles, scale and
         /// follower prefab unchanged.
         /// </summary>
-        private static void UpdateDisplayRule(List<ItemDisplayRuleSet.KeyAssetRuleGroup> rules, string key, string newParent)
+        private static void UpdateDisplayRule(List<ItemDisplayRuleSet.KeyAssetRuleGroup> ruleGroups, string key, string newParent)
         {
             try
             {
-                DisplayRuleGroup currentDisplay = rules.First(x => x.keyAsset.name == key).displayRuleGroup;
+                DisplayRuleGroup currentDisplay = ruleGroups.First(x => x.keyAsset.name == key).displayRuleGroup;
                 // rule is a copy of the array element, so it must be stored back for the new
                 // childName to take effect.
                 ItemDisplayRule rule = currentDisplay.rules[0];
@@ -1793,7 +1791,7 @@ namespace Xenomorph
             {
                 try
                 {
-                    DisplayRuleGroup currentDisplay = rules.First(x => x.keyAsset.name == "Display" + key).displayRuleGroup;
+                    DisplayRuleGroup currentDisplay = ruleGroups.First(x => x.keyAsset.name == "Display" + key).displayRuleGroup;
                     ItemDisplayRule rule = currentDisplay.rules[0];
 
                     rule.childName = newParent;

@@ -328,20 +328,20 @@ namespace Xenomorph
                     var source = new List<Vector3>(a.Count);
                     foreach (var p in a)
                         source.Add(new Vector3(sign.x * p[perm[0]], sign.y * p[perm[1]], sign.z * p[perm[2]]));
-                    var asource = Mean(source);
+                    var sourceMean = Mean(source);
                     float sy = 0f, sx = 0f;
                     for (int i = 0; i < source.Count; i++)
                     {
                         // sy is the covariance and sx the variance of the mapped source, so sy /
                         // sx is the least-squares scale.
-                        sy += Vector3.Dot(b[i] - target, source[i] - asource);
-                        sx += (source[i] - asource).sqrMagnitude;
+                        sy += Vector3.Dot(b[i] - target, source[i] - sourceMean);
+                        sx += (source[i] - sourceMean).sqrMagnitude;
                     }
                     // A negative covariance would need a negative scale, and another sign choice
                     // already covers that. Zero variance means all samples coincide.
                     if (sx <= 0f || sy <= 0f) continue;
                     float scale = sy / sx;
-                    var offset = target - scale * asource;
+                    var offset = target - scale * sourceMean;
                     float error = 0f;
                     for (int i = 0; i < source.Count; i++)
                         error += (scale * source[i] + offset - b[i]).sqrMagnitude;
@@ -388,11 +388,11 @@ namespace Xenomorph
             // The display's model root is the ancestor from which the body renderer's
             // path (relative to the body model) leads to the display's renderer.
             var renderer = bodyCharacterModel.baseRendererInfos[0].renderer;
-            string signature = RelativePath(bodyModel, renderer.transform);
+            string bodyPath = RelativePath(bodyModel, renderer.transform);
             // Inactive children are included, but only the first skinned renderer found is
             // matched.
             var displayRenderer = display.GetComponentInChildren<SkinnedMeshRenderer>(true);
-            if (signature == null || !displayRenderer)
+            if (bodyPath == null || !displayRenderer)
             {
                 XenomorphMain.LogWarning("Lobby display: couldn't match the model; skins won't preview.");
                 return;
@@ -403,11 +403,11 @@ namespace Xenomorph
                 if (!t) break;
                 // The first ancestor wins when the body's path from it leads back to this exact
                 // renderer.
-                if (t.Find(signature) == displayRenderer.transform) displayModel = t;
+                if (t.Find(bodyPath) == displayRenderer.transform) displayModel = t;
             }
             if (!displayModel)
             {
-                XenomorphMain.LogWarning("Lobby display: no transform matches body path '" + signature + "'; skins won't preview.");
+                XenomorphMain.LogWarning("Lobby display: no transform matches body path '" + bodyPath + "'; skins won't preview.");
                 return;
             }
 
