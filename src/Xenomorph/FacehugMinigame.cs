@@ -105,7 +105,7 @@ namespace Xenomorph
                     var py = (y + 0.5f) / s;
                     var head = py > 0.45f && py < 0.95f && Mathf.Abs(px) < (0.95f - py) * 0.9f;
                     var shaft = py >= 0.08f && py <= 0.5f && Mathf.Abs(px) < 0.12f;
-                    pixels[y * s + x] = head || shaft ? (Color32)new Color(1, 1, 1, 1) : (Color32)new Color(1, 1, 1, 0);
+                    pixels[y * s + x] = head || shaft ? new Color(1, 1, 1, 1) : new Color(1, 1, 1, 0);
                 }
             arrow.SetPixels32(pixels);
             arrow.Apply();

@@ -13,7 +13,7 @@ namespace Xenomorph
         {
             if (!master || !Run.instance) return;
             // A new Run instance discards last run's entries.
-            if ((Object)playedRun != (Object)Run.instance)
+            if (playedRun != Run.instance)
             {
                 played.Clear();
                 playedRun = Run.instance;
@@ -27,7 +27,7 @@ namespace Xenomorph
             if (!body || !Run.instance || Run.instance.stageClearCount > 0) return;
             CharacterMaster master = body.master;
             if (!master || !master.playerCharacterMasterController) return;
-            if ((Object)playedRun != (Object)Run.instance)
+            if (playedRun != Run.instance)
             {
                 played.Clear();
                 playedRun = Run.instance;

@@ -108,10 +108,10 @@ namespace Xenomorph
 
         private void LateUpdate()
         {
-            float elapsed = Time.deltaTime;
+            float frameTime = Time.deltaTime;
             // deltaTime is 0 while paused, and every rate below divides by the real frame time.
-            if (elapsed <= 0f) return;
-            float dt = Mathf.Min(elapsed, 1f / 30f); // keep springs sane across hitches and pauses
+            if (frameTime <= 0f) return;
+            float dt = Mathf.Min(frameTime, 1f / 30f); // keep springs sane across hitches and pauses
 
             var t = transform;
             var position = t.position;
@@ -126,9 +126,9 @@ namespace Xenomorph
                 return;
             }
 
-            var localVelocity = t.InverseTransformDirection(position - lastPosition) / elapsed;
-            var localAcceleration = (localVelocity - lastLocalVelocity) / elapsed;
-            float turnRate = Vector3.SignedAngle(lastForward, forward, up) / elapsed;
+            var localVelocity = t.InverseTransformDirection(position - lastPosition) / frameTime;
+            var localAcceleration = (localVelocity - lastLocalVelocity) / frameTime;
+            float turnRate = Vector3.SignedAngle(lastForward, forward, up) / frameTime;
             lastPosition = position;
             lastForward = forward;
 

@@ -34,16 +34,16 @@ namespace Xenomorph
 
             NetworkStateMachine net = body.GetComponent<NetworkStateMachine>();
             // Both visibility flags are given so the field is found whatever its access.
-            FieldInfo found = typeof(NetworkStateMachine).GetField("stateMachines",
+            FieldInfo stateMachinesField = typeof(NetworkStateMachine).GetField("stateMachines",
                 BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            if (net && found != null)
+            if (net && stateMachinesField != null)
             {
                 // Arrays have a fixed length, so the code copies to a list, appends, and writes a
                 // new array back. A null array counts as empty.
                 var list = new List<EntityStateMachine>(
-                    (EntityStateMachine[])found.GetValue(net) ?? Array.Empty<EntityStateMachine>());
+                    (EntityStateMachine[])stateMachinesField.GetValue(net) ?? Array.Empty<EntityStateMachine>());
                 list.Add(stealth);
-                found.SetValue(net, list.ToArray());
+                stateMachinesField.SetValue(net, list.ToArray());
             }
             else
             {
