@@ -198,8 +198,7 @@ namespace XenomorphSkills.XenomorphStates
         private void Sweep()
         {
             hasSwept = true;
-            var ray = GetAimRay();
-            var dir = Vector3.ProjectOnPlane(ray.direction, Vector3.up);
+            var dir = Vector3.ProjectOnPlane(GetAimRay().direction, Vector3.up);
             // Aim near straight up or down flattens to almost nothing, so use the body's facing
             // instead.
             if (dir.sqrMagnitude < 0.01f)

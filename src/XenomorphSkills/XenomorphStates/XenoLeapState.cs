@@ -82,16 +82,16 @@ namespace XenomorphSkills.XenomorphStates
                 aimDirection.y = Mathf.Max(aimDirection.y, XenoLeapState.minimumY);
                 // With a level aim and moveSpeedStat 7, this term is about (0, 1.75, 34.96).
                 // Adding 3 up and 1 forward gives about (0, 4.75, 35.96).
-                Vector3 vector = aimDirection.normalized * XenoLeapState.aimVelocity * this.moveSpeedStat;
-                Vector3 vector2 = Vector3.up * XenoLeapState.upwardVelocity;
-                Vector3 vector3 = new Vector3(aimDirection.x, 0f, aimDirection.z).normalized * XenoLeapState.forwardVelocity;
+                Vector3 aimTerm = aimDirection.normalized * XenoLeapState.aimVelocity * this.moveSpeedStat;
+                Vector3 upwardTerm = Vector3.up * XenoLeapState.upwardVelocity;
+                Vector3 forwardTerm = new Vector3(aimDirection.x, 0f, aimDirection.z).normalized * XenoLeapState.forwardVelocity;
                 // Keeps the motor from snapping back to the ground for 0.1 s, so the first steps
                 // cannot cancel the upward velocity.
                 this.characterMotor.Motor.ForceUnground(0.1f);
-                this.characterMotor.velocity = vector + vector2 + vector3;
+                this.characterMotor.velocity = aimTerm + upwardTerm + forwardTerm;
                 isCritAuthority = RollCrit();
                 // Subscribed only on the authority. OnExit unsubscribes under the same condition.
-                this.characterMotor.onMovementHit += new RoR2.CharacterMotor.MovementHitDelegate(OnMovementHit);
+                this.characterMotor.onMovementHit += OnMovementHit;
             }
 
             this.PlayAnimation("Pounce, Override", this.fromClimb ? "Pounce" : "Jump");
@@ -131,8 +131,8 @@ namespace XenomorphSkills.XenomorphStates
             this.characterMotor.moveDirection = base.inputBank.moveVector;
 
             // True only on the step the motor goes from not stably grounded to stably grounded.
-            bool flag = this.characterMotor.Motor.GroundingStatus.IsStableOnGround && !this.characterMotor.Motor.LastGroundingStatus.IsStableOnGround;
-            if (base.fixedAge >= XenoLeapState.minimumDuration && (detonateNextFrame || flag))
+            bool justLanded = this.characterMotor.Motor.GroundingStatus.IsStableOnGround && !this.characterMotor.Motor.LastGroundingStatus.IsStableOnGround;
+            if (base.fixedAge >= XenoLeapState.minimumDuration && (detonateNextFrame || justLanded))
             {
                 // The blast fires on both the floor and the wall path, before the next state is
                 // chosen.
@@ -190,7 +190,7 @@ namespace XenomorphSkills.XenomorphStates
         {
             if (base.isAuthority)
             {
-                this.characterMotor.onMovementHit -= new RoR2.CharacterMotor.MovementHitDelegate(OnMovementHit);
+                this.characterMotor.onMovementHit -= OnMovementHit;
                 base.characterBody.isSprinting = false;
             }
             // Restored on every peer, since entry changed it on every peer.

@@ -22,8 +22,8 @@ namespace XenomorphSkills.XenomorphStates
             NetworkSoundEventDef sound, float push, Vector3 force = default, DamageAPI.ModdedDamageType? modded = null,
             DamageType type = DamageType.Generic)
         {
-            HitBoxGroup group2 = XenoUtil.FindHitBoxGroup(model, group);
-            if (!group2) return false;
+            HitBoxGroup hitBoxGroup = XenoUtil.FindHitBoxGroup(model, group);
+            if (!hitBoxGroup) return false;
 
             OverlapAttack attack = new OverlapAttack
             {
@@ -36,7 +36,7 @@ namespace XenomorphSkills.XenomorphStates
                 hitEffectPrefab = hitEffect,
                 forceVector = force,
                 pushAwayForce = push,
-                hitBoxGroup = group2,
+                hitBoxGroup = hitBoxGroup,
                 isCrit = crit,
                 impactSound = sound ? sound.index : NetworkSoundEventIndex.Invalid
             };
@@ -143,10 +143,10 @@ namespace XenomorphSkills.XenomorphStates
                 EffectManager.SimpleMuzzleFlash(XenomorphContent.ClawLeftEffect, gameObject, hitboxName, true);
 
             // Ambush and life-stage scaling multiply both the claw hit and the acid.
-            float ambush = XenoUtil.AmbushMultiplier(gameObject)
+            float damageMultiplier = XenoUtil.AmbushMultiplier(gameObject)
                 * LifeCycle.DamageScale(characterBody);
             // At damageStat 10 with no extra scaling, a swipe deals 16 and the finisher 32.
-            float damage = (finisher ? 3.2f : 1.6f) * damageStat * ambush;
+            float damage = (finisher ? 3.2f : 1.6f) * damageStat * damageMultiplier;
 
             XenoMelee.Hit(this, gameObject, GetModelTransform(), hitboxName, damage, RollCrit(), GetTeam(),
                 DamageSource.Primary, XenomorphContent.ClawHitEffect, XenomorphContent.ClawImpactSound,
@@ -159,7 +159,7 @@ namespace XenomorphSkills.XenomorphStates
             // Acid is flung on every strike, not just the finisher, at damageStat times the
             // combined multiplier without the step factor.
             if (XenomorphContent.AcidBloodPrefab)
-                LifeCycle.FlingAcid(characterBody, GetAimRay(), damageStat * ambush,
+                LifeCycle.FlingAcid(characterBody, GetAimRay(), damageStat * damageMultiplier,
                     RollCrit(), XenomorphContent.AcidBloodPrefab);
         }
 
@@ -250,7 +250,7 @@ namespace XenomorphSkills.XenomorphStates
                 .FilterCandidatesByDistinctHurtBoxEntities()
                 .GetHurtBoxes();
 
-            int hit = 0;
+            int hitCount = 0;
             foreach (HurtBox h in targets)
             {
                 CharacterBody body = h.healthComponent ? h.healthComponent.body : null;
@@ -258,14 +258,14 @@ namespace XenomorphSkills.XenomorphStates
                 if (!body || !body.healthComponent.alive) continue;
 
                 body.AddTimedBuff(RoR2Content.Buffs.Weak, 6f);
-                hit++;
+                hitCount++;
             }
 
             // Heals 3% of max health per enemy caught, capped at 30% from ten: four enemies give
             // 12%.
-            if (hit > 0 && healthComponent)
+            if (hitCount > 0 && healthComponent)
                 healthComponent.HealFraction(
-                    Mathf.Min(0.3f, 0.03f * hit),
+                    Mathf.Min(0.3f, 0.03f * hitCount),
                     default);
         }
 

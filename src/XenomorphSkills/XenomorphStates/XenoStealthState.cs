@@ -125,7 +125,7 @@ namespace XenomorphSkills.XenomorphStates
                     return;
                 }
             }
-            else if (!grounded && !XenoUtil.FindNearestSurface(base.characterBody.corePosition, 2.5f, out normal, out point))
+            else if (!grounded && !XenoUtil.FindNearestSurface(base.characterBody.corePosition, 2.5f, out point, out normal))
             {
                 return;
             }

@@ -132,7 +132,7 @@ namespace XenomorphSkills.XenomorphStates
             point = Vector3.zero;
             normal = Vector3.up;
             float best = float.PositiveInfinity;
-            int worldMask = (int)LayerIndex.world.mask;
+            int worldMask = LayerIndex.world.mask;
             // 124 rays: every grid offset except the zero vector.
             for (int x = -2; x <= 2; x++)
             {
